@@ -73,7 +73,7 @@ internal class AuthenticationService : IAuthenticationService
             // Service key does not exist
             if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, body.ServiceKey, body.Username, ip, LogLoginStatus.InvalidServiceKey, "Jaltenia"));
+                    LoginLog.New(null, body.ServiceKey, body.Username, ip, LogLoginStatus.FailureInvalidServiceKey, "Jaltenia"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidServiceKey());
         }
@@ -83,7 +83,7 @@ internal class AuthenticationService : IAuthenticationService
             // Service key disabled
             if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.ServiceKeyDisabled, "Jaltenia"));
+                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureServiceKeyDisabled, "Jaltenia"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.DisabledServiceKey());
         }
@@ -93,7 +93,7 @@ internal class AuthenticationService : IAuthenticationService
             // Username and/or password empty
             if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.EmptyUsernameOrPassword, "Jaltenia"));
+                    LogLoginStatus.FailureEmptyUserOrPassword, "Jaltenia"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.EmptyUsernameOrPassword());
         }
@@ -106,7 +106,7 @@ internal class AuthenticationService : IAuthenticationService
             // Username does not exist
             if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.InvalidLogin, "Jaltenia"));
+                    LogLoginStatus.FailureUserNotFound, "Jaltenia"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidUsernameOrPassword());
         }
@@ -118,7 +118,7 @@ internal class AuthenticationService : IAuthenticationService
             // user locked out
             if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.InvalidLogin, "Jaltenia"));
+                    LogLoginStatus.FailureLockedOut, "Jaltenia"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.UserLockedOut());
         }
@@ -130,7 +130,7 @@ internal class AuthenticationService : IAuthenticationService
             // Project does not exist
             if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.InvalidLogin, "Jaltenia"));
+                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureInvalidProject, "Jaltenia"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidProject());
         }
@@ -150,7 +150,7 @@ internal class AuthenticationService : IAuthenticationService
             // No identity mappings the are visible
             if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.InvalidLogin, "Jaltenia"));
+                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureIdentityNotFound, "Jaltenia"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidIdentityMapping());
         }
@@ -164,7 +164,7 @@ internal class AuthenticationService : IAuthenticationService
             // multiple logins
             if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.InvalidLogin, "Jaltenia"));
+                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureIdentityNotFound, "Jaltenia"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.CannotDeremineIdentity());
         }
@@ -185,7 +185,7 @@ internal class AuthenticationService : IAuthenticationService
             // multiple identity mappings
             if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, login.Name, ip, LogLoginStatus.InvalidLogin, "Jaltenia"));
+                    LoginLog.New(null, serviceKey.Key, login.Name, ip, LogLoginStatus.FailureIdentityNotFound, "Jaltenia"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.CannotDeremineIdentity());
         }
@@ -224,7 +224,7 @@ internal class AuthenticationService : IAuthenticationService
 
             if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, login.Name, ip,
-                    login.AccessFailedCount >= maxFailed ? LogLoginStatus.UserLockedOut : LogLoginStatus.InvalidPassword,
+                    login.AccessFailedCount >= maxFailed ? LogLoginStatus.FailureInvalidPasswordAccountBlocked : LogLoginStatus.FailureInvalidPassword,
                     "Jaltenia"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidUsernameOrPassword());
@@ -270,7 +270,7 @@ internal class AuthenticationService : IAuthenticationService
             UacAcceptorType.Identity, groups.Select(g => new UacPermissionSet
             {
                 DonorId = g.Id,
-                DonorType = UacDonorType.Group,
+                DonorType = UacDonorType.PermissionGroup,
                 ProjectId = projectId
             }).ToList(), projectId, false);
 
@@ -300,8 +300,8 @@ internal class AuthenticationService : IAuthenticationService
         if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
             await _logRepository.AddLoginLogAsync(LoginLog.New(project?.Name, serviceKey.Key, login.Name, ip,
                 passwordsMatch == PasswordVerificationResult.SuccessRehashNeeded
-                    ? LogLoginStatus.ValidLoginNeedsRehash
-                    : LogLoginStatus.ValidLogin, "Jaltenia"));
+                    ? LogLoginStatus.SuccessRehashedPassword
+                    : LogLoginStatus.Success, "Jaltenia"));
 
         
         // prepare response
@@ -422,7 +422,7 @@ internal class AuthenticationService : IAuthenticationService
             // Service key does not exist
             if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, body.ServiceKey, body.Username, ip, LogLoginStatus.InvalidServiceKey,
+                    LoginLog.New(null, body.ServiceKey, body.Username, ip, LogLoginStatus.FailureInvalidServiceKey,
                         "Jaltenia Anonymous"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidServiceKey());
@@ -433,7 +433,7 @@ internal class AuthenticationService : IAuthenticationService
             // Service key disabled
             if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.ServiceKeyDisabled,
+                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureServiceKeyDisabled,
                         "Jaltenia Anonymous"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.DisabledServiceKey());
@@ -444,7 +444,7 @@ internal class AuthenticationService : IAuthenticationService
             // Username empty
             if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.EmptyUsernameOrPassword, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureEmptyUserOrPassword, "Jaltenia Anonymous"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.EmptyUsernameOrPassword());
         }
@@ -456,7 +456,7 @@ internal class AuthenticationService : IAuthenticationService
             // Username does not exist
             if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.InvalidLogin, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureUserNotFound, "Jaltenia Anonymous"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidUsernameOrPassword());
         }
@@ -468,7 +468,7 @@ internal class AuthenticationService : IAuthenticationService
             // user locked out
             if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.InvalidLogin, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureLockedOut, "Jaltenia Anonymous"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.UserLockedOut());
         }
@@ -480,7 +480,7 @@ internal class AuthenticationService : IAuthenticationService
             // Project does not exist
             if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.InvalidLogin, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureInvalidProject, "Jaltenia Anonymous"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidProject());
         }
@@ -500,7 +500,7 @@ internal class AuthenticationService : IAuthenticationService
             // No identity mappings the are visible
             if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.InvalidLogin, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureIdentityNotFound, "Jaltenia Anonymous"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidIdentityMapping());
         }
@@ -512,7 +512,7 @@ internal class AuthenticationService : IAuthenticationService
             // multiple logins
             if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.InvalidLogin, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureIdentityNotFound, "Jaltenia Anonymous"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.CannotDeremineIdentity());
         }
@@ -529,7 +529,7 @@ internal class AuthenticationService : IAuthenticationService
             // multiple identity mappings
             if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, login.Name, ip,
-                    LogLoginStatus.InvalidLogin, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureIdentityNotFound, "Jaltenia Anonymous"));
 
             return Result.Error<AuthenticateResponseDto>(_resources.CannotDeremineIdentity());
         }
@@ -568,7 +568,7 @@ internal class AuthenticationService : IAuthenticationService
             UacAcceptorType.Identity, groups.Select(g => new UacPermissionSet
             {
                 DonorId = g.Id,
-                DonorType = UacDonorType.Group,
+                DonorType = UacDonorType.PermissionGroup,
                 ProjectId = projectId
             }).ToList(), projectId, false);
 
@@ -595,7 +595,7 @@ internal class AuthenticationService : IAuthenticationService
         // Audit logs
         if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
             await _logRepository.AddLoginLogAsync(LoginLog.New(project?.Name, serviceKey.Key, login.Name, ip,
-                LogLoginStatus.ValidLogin, "Jaltenia Anonymous"));
+                LogLoginStatus.Success, "Jaltenia Anonymous"));
         
         // prepare response
         var token = await _tokenBuilder.BuildTokenAsync(issuer, body.Username, session.IdentityId, session.ProjectId,
@@ -615,7 +615,7 @@ internal class AuthenticationService : IAuthenticationService
     /// </summary>
     public async Task<bool> SessionHasPermissions(Guid sessionId, params string[] permissionNames)
     {
-        var permissions = await _permissionRepository.GetPermissionsOnSessionAsync(sessionId);
+        var permissions = await _permissionRepository.GetPermissionsForSessionAsync(sessionId);
         return permissions.Select(p => p.Name).Intersect(permissionNames).Any();
     }
 }

@@ -78,7 +78,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             {
                 Console.WriteLine("[SZDBG] Invalid service key ... OUT");
                 if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
-                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey, null, ip, LogLoginStatus.InvalidKey, providerKey));
+                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey, null, ip, LogLoginStatus.FailureInvalidServiceKey, providerKey));
                 return Result.Error<string>(_resources.InvalidServiceKey());
             }
 
@@ -86,7 +86,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             {
                 Console.WriteLine("[SZDBG] Disabled service key ... OUT");
                 if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
-                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, key.Key, null, ip, LogLoginStatus.KeyDisabled, providerKey));
+                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, key.Key, null, ip, LogLoginStatus.FailureServiceKeyDisabled, providerKey));
                 return Result.Error<string>(_resources.DisabledServiceKey());
             }
 
@@ -95,7 +95,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             {
                 Console.WriteLine("[SZDBG] Invalid provider ... OUT");
                 if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
-                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, key.Key, null, ip, LogLoginStatus.InvalidProvider, providerKey));
+                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, key.Key, null, ip, LogLoginStatus.FailureInvalidExternalProvider, providerKey));
                 return Result.Error<string>(_resources.ExternalProviderNotFound());
             }
 
@@ -117,7 +117,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
                 }
 
                 if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
-                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, key.Key, null, ip, LogLoginStatus.InvalidProvider, providerKey));
+                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, key.Key, null, ip, LogLoginStatus.FailureInvalidExternalProvider, providerKey));
                 return Result.Error<string>(_resources.FailedToFetchDiscoveryDocument());
             }
             Console.WriteLine("[SZDBG] Fetched discovery document...");
@@ -126,7 +126,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             {
                 ProviderId = provider.Id,
                 ServiceKeyId = key.Id,
-                State = ExternalLoginRequestState.InProgress,
+                State = ExternalLoginRequestState.Pending,
                 CreatedAt = DateTimeOffset.Now,
                 RedirectUrl = returnUrl,
                 Ip = ip
@@ -155,7 +155,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             if (!Guid.TryParse(rawState, out var state))
             {
                 if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
-                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, null, null, ip, LogLoginStatus.InvalidState, null));
+                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, null, null, ip, LogLoginStatus.FailureInvalidExternalLoginRequestState, null));
                 return Result.Error<string>(_resources.InvalidExternalRequest());
             }
 
@@ -169,19 +169,19 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             if (loginRequest == null)
             {
                 if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
-                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, null, null, ip, LogLoginStatus.InvalidState, null));
+                    await _logRepository.AddLoginLogAsync(LoginLog.New(null, null, null, ip, LogLoginStatus.FailureInvalidExternalLoginRequestState, null));
                 return Result.Error<string>(_resources.InvalidExternalRequest());
             } 
             returnUrlSetter.Invoke(loginRequest.RedirectUrl);
             
-            if (loginRequest.State != ExternalLoginRequestState.InProgress)
+            if (loginRequest.State != ExternalLoginRequestState.Pending)
             {
                 if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
-                    await _logRepository.AddLoginLogAsync(LoginLog.New(loginRequest.ServiceKey.Project?.Name, loginRequest.ServiceKey.Key, null, ip, LogLoginStatus.InvalidState, loginRequest.Provider.Key));
+                    await _logRepository.AddLoginLogAsync(LoginLog.New(loginRequest.ServiceKey.Project?.Name, loginRequest.ServiceKey.Key, null, ip, LogLoginStatus.FailureInvalidExternalLoginRequestState, loginRequest.Provider.Key));
                 return Result.Error<string>(_resources.InvalidExternalRequest());
             }
 
-            loginRequest.State = ExternalLoginRequestState.CallbackCaptured;
+            loginRequest.State = ExternalLoginRequestState.Fulfilled;
             await _externalProviderRepository.UpdateExternalLoginRequestAsync(loginRequest);
 
             var discovery = await GetDiscoveryDocument(loginRequest.Provider.DiscoveryUrl);
@@ -301,7 +301,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
                 groups.Select(g => new UacPermissionSet()
                 {
                     DonorId   = g.Id,
-                    DonorType = UacDonorType.Group,
+                    DonorType = UacDonorType.PermissionGroup,
                     ProjectId = project?.Id
                 }).ToList(), project?.Id, true);
 

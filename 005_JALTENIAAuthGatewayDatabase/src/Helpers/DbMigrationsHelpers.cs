@@ -368,7 +368,7 @@ namespace JALTENIA.AuthGateway.Database.Helpers
 						{
 							AcceptorId = key.Id,
 							DonorId = perm.Id,
-							AcceptorType = UacAcceptorType.Global,
+							AcceptorType = UacAcceptorType.ServiceKey,
 							DonorType = UacDonorType.Permission,
 							ProjectId = key.ProjectId
 						});
@@ -380,7 +380,7 @@ namespace JALTENIA.AuthGateway.Database.Helpers
 						{
 							AcceptorId = key.Id,
 							DonorId = group.Id,
-							AcceptorType = UacAcceptorType.Global,
+							AcceptorType = UacAcceptorType.ServiceKey,
 							DonorType = UacDonorType.PermissionGroup,
 							ProjectId = key.ProjectId
 						});

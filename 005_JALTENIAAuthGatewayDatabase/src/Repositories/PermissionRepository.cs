@@ -410,6 +410,42 @@ public class PermissionRepository<TDbContext>(TDbContext dbContext)
     }
     
     /// <summary>
+    /// Donor-side twin of UpdatePermissionSetsForAcceptorAsync: the donor's sets in the project
+    /// become the given ones, matched by acceptor; a null projectId matches sets without a project.
+    /// </summary>
+    public async Task<int> UpdatePermissionSetsForDonorAsync(Guid donorId, UacDonorType type,
+        List<UacPermissionSet> sets, Guid? projectId)
+    {
+        List<UacPermissionSet> existing = (await GetPermissionSetsByDonorAsync(donorId, type, true, projectId))
+            .Where(x => x.ProjectId == projectId)
+            .ToList();
+
+        // add sets which are not yet in database
+        foreach (var set in sets.Where(set => !existing
+                     .Any(x => x.AcceptorType == set.AcceptorType && x.AcceptorId == set.AcceptorId)))
+        {
+            DbContext.PermissionSets.Add(new UacPermissionSet
+            {
+                AcceptorId = set.AcceptorId,
+                AcceptorType = set.AcceptorType,
+                DonorId = donorId,
+                DonorType = type,
+                ProjectId = set.ProjectId
+            });
+        }
+
+        // remove sets in database which are not given within $sets
+        foreach (var entry in existing
+                     .Where(entry => !sets
+                         .Any(x => x.AcceptorType == entry.AcceptorType && x.AcceptorId == entry.AcceptorId)))
+        {
+            DbContext.Remove(entry);
+        }
+
+        return await AutoSaveChangesAsync();
+    }
+
+    /// <summary>
     /// Removes every set that grants this donor to any acceptor, in any project.
     /// </summary>
     public async Task<int> DeletePermissionSetsForDonor(Guid permissionId, UacDonorType type)

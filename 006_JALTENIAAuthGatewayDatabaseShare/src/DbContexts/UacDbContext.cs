@@ -2,6 +2,7 @@ using JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 using JALTENIA.AuthGateway.Database.Shared.Entities.UAC.External;
 using JALTENIA.AuthGateway.Database.Shared.Interfaces;
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
 using System.Data;
 
 namespace JALTENIA.AuthGateway.Database.Shared.DbContexts
@@ -142,12 +143,16 @@ namespace JALTENIA.AuthGateway.Database.Shared.DbContexts
 		/// </summary>
 		private void ConfigureContext(ModelBuilder builder)
 		{
-			// Empty builders still register the entity with the model; they hold no extra rules
-			// yet.
+			// Value is kept as Newtonsoft JSON text, so it reads back typed: true as bool, 5 as long.
 			builder.Entity<UacSetting>(a =>
 			{
-
+				a.Property(x => x.Value).HasConversion(
+					v => JsonConvert.SerializeObject(v),
+					v => JsonConvert.DeserializeObject(v));
 			});
+
+			// An empty builder still registers the entity with the model; it holds no extra rules
+			// yet.
 
 			builder.Entity<UacExternalProvider>(a =>
 			{

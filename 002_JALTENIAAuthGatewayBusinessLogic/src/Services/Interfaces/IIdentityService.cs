@@ -24,7 +24,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces
         Task<Result> CreateIdentityUserAsync(Guid identityId, UacUserIdentity userIdentity);
         Task<Result<UacUser>> GetUserAsync(Guid userId);
         /// <summary>
-        /// Takes the id of the user link record, not the identity id.
+        /// Takes the id of the user whose links are removed, not the identity id.
         /// </summary>
         Task<Result> DeleteUserIdentityByUserIdAsync(Guid identityUserId);
 
@@ -35,7 +35,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces
         Task<Result> UpdateIdentityLoginAsync(Guid identityId, UacIdentityLogin identityLogin);
         Task<Result<UacLogin>> GetLoginAsync(Guid userId);
         /// <summary>
-        /// Takes the id of the login link record, not the identity id.
+        /// Takes the id of the login whose links are removed, not the identity id.
         /// </summary>
         Task<Result> DeleteIdentityLoginByLoginIdAsync(Guid identityLoginId);
 
