@@ -13,14 +13,14 @@ namespace JALTENIA.AuthGateway.Tests;
 /// </summary>
 public class GatewayFactory : WebApplicationFactory<Program>
 {
-    private readonly string _connectionString =
+    public string ConnectionString { get; } =
         (Environment.GetEnvironmentVariable("AUTHGATEWAY_TEST_DB") ?? "Host=127.0.0.1;Username=authgateway;Password=authgateway")
         + ";Database=authgateway_test_" + Guid.NewGuid().ToString("N");
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.UseSetting("ConnectionStrings:UacDbConnection", _connectionString);
-        builder.UseSetting("ConnectionStrings:LogDbConnection", _connectionString);
+        builder.UseSetting("ConnectionStrings:UacDbConnection", ConnectionString);
+        builder.UseSetting("ConnectionStrings:LogDbConnection", ConnectionString);
         builder.UseSetting("DatabaseMigrationsConfiguration:ApplyDatabaseMigrations", "true");
         builder.UseSetting("SeedConfiguration:ApplySeed", "true");
     }

@@ -1,7 +1,7 @@
 using JALTENIA.AuthGateway.BusinessLogic.Dtos.Public;
 using JALTENIA.AuthGateway.BusinessLogic.Mappers;
 using JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
-using System.Text.Json.Serialization;
+using Newtonsoft.Json;
 
 namespace JALTENIA.AuthGateway.BusinessLogic.Dtos.Authentication
 {
