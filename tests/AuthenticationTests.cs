@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using JALTENIA.AuthGateway.Database.Shared.DbContexts;
 using JALTENIA.AuthGateway.Database.Shared.Entities.Logs;
 using JALTENIA.AuthGateway.Database.Shared.Enumerations;
@@ -147,38 +146,14 @@ public class SignInStateTests : IClassFixture<GatewayFactory>
     [Fact]
     public async Task RecoverArgumentSetsAPasswordThatSignsIn()
     {
-        var folder = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(folder.FullName, "001_JALTENIAAuthGatewayControllers")))
-            folder = folder.Parent;
-
-        var start = new ProcessStartInfo("dotnet")
+        var environment = new Dictionary<string, string>
         {
-            WorkingDirectory = Path.Combine(folder.FullName, "001_JALTENIAAuthGatewayControllers"),
-            RedirectStandardOutput = true
+            ["ConnectionStrings__UacDbConnection"] = _factory.ConnectionString,
+            ["ConnectionStrings__LogDbConnection"] = _factory.ConnectionString
         };
-        foreach (var arg in new[] { typeof(Program).Assembly.Location, "--urls", "http://127.0.0.1:0", "/recover", "admin", "Recovered1!" })
-            start.ArgumentList.Add(arg);
-        start.Environment["ConnectionStrings__UacDbConnection"] = _factory.ConnectionString;
-        start.Environment["ConnectionStrings__LogDbConnection"] = _factory.ConnectionString;
-
-        using (var program = Process.Start(start))
+        using (await ProgramProcess.StartAsync("001_JALTENIAAuthGatewayControllers", typeof(Program).Assembly.Location, environment,
+                   "--urls", "http://127.0.0.1:0", "/recover", "admin", "Recovered1!"))
         {
-            try
-            {
-                var started = false;
-                var deadline = DateTime.UtcNow.AddSeconds(60);
-                while (!started && DateTime.UtcNow < deadline)
-                {
-                    var line = await program.StandardOutput.ReadLineAsync();
-                    if (line == null) break;
-                    started = line.Contains("Application started");
-                }
-                Assert.True(started, "the program did not start");
-            }
-            finally
-            {
-                program.Kill(true);
-            }
         }
 
         Assert.Equal("1203", (string)(await Api.SignInAsync(_client, "gateway-admin-key", "admin", "Admin123!")).Body["code"]);
