@@ -70,7 +70,7 @@ public class ConfigurationController : BaseController
         try
         {
             if (id == Guid.Empty)
-                return ErrorResult(_apiErrorResources.FieldRequired("id", "1304"));
+                return ErrorResult(_apiErrorResources.FieldRequired("1304", "id"));
 
             var tokenVerifyResult = await _authenticationService.VerifyTokenSessionAsync(User);
             if (
@@ -99,13 +99,13 @@ public class ConfigurationController : BaseController
         try
         {
             if (body is null)
-                return ErrorResult(_apiErrorResources.FieldRequired("body", "1305"));
+                return ErrorResult(_apiErrorResources.FieldRequired("1305", "body"));
 
             if (string.IsNullOrEmpty(body.Filename))
-                return ErrorResult(_apiErrorResources.FieldRequired("Filename", "1306"));
+                return ErrorResult(_apiErrorResources.FieldRequired("1306", "Filename"));
 
             if (body.Content is null)
-                return ErrorResult(_apiErrorResources.FieldRequired("Content", "1307"));
+                return ErrorResult(_apiErrorResources.FieldRequired("1307", "Content"));
 
             var tokenVerifyResult = await _authenticationService.VerifyTokenSessionAsync(User);
             if (
@@ -140,13 +140,13 @@ public class ConfigurationController : BaseController
         try
         {
             if (body is null)
-                return ErrorResult(_apiErrorResources.FieldRequired("body", "1308"));
+                return ErrorResult(_apiErrorResources.FieldRequired("1308", "body"));
 
             if (string.IsNullOrEmpty(body.Filename))
-                return ErrorResult(_apiErrorResources.FieldRequired("Filename", "1309"));
+                return ErrorResult(_apiErrorResources.FieldRequired("1309", "Filename"));
 
             if (body.Content is null)
-                return ErrorResult(_apiErrorResources.FieldRequired("Content", "1310"));
+                return ErrorResult(_apiErrorResources.FieldRequired("1310", "Content"));
 
             var tokenVerifyResult = await _authenticationService.VerifyTokenSessionAsync(User);
 
@@ -181,7 +181,7 @@ public class ConfigurationController : BaseController
         try
         {
             if (id == Guid.Empty)
-                return ErrorResult(_apiErrorResources.FieldRequired("id", "1311"));
+                return ErrorResult(_apiErrorResources.FieldRequired("1311", "id"));
 
             var tokenVerifyResult = await _authenticationService.VerifyTokenSessionAsync(User);
 
