@@ -15,7 +15,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Dtos.Authentication
         public UacSession SessionInternal { get; set; }
 
         /// <summary>
-        /// Allows System.Text.Json to deserialize the type. SessionInternal then stays null.
+        /// Allows the JSON serializer to deserialize the type. SessionInternal then stays null.
         /// </summary>
         public VerifyTokenResponseDto() { }
 
