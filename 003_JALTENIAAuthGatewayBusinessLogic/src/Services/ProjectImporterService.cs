@@ -51,7 +51,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.ProjectImporter.Services
         string domain = System.IO.Path.GetFileNameWithoutExtension(filename);
 
         var projects = await this._projectRepository.GetProjectsAsync(data.Project.Name, domain, null);
-        UacTempProject project = projects.FirstOrDefault();
+        UacTempProject project = projects.FirstOrDefault(x => x.Name == data.Project.Name && x.Domain == domain);
 
         if (project == null)
         {

@@ -370,7 +370,7 @@ namespace JALTENIA.AuthGateway.Database.Helpers
 							DonorId = perm.Id,
 							AcceptorType = UacAcceptorType.ServiceKey,
 							DonorType = UacDonorType.Permission,
-							ProjectId = key.ProjectId
+							ProjectId = null
 						});
 					}
 
@@ -382,7 +382,7 @@ namespace JALTENIA.AuthGateway.Database.Helpers
 							DonorId = group.Id,
 							AcceptorType = UacAcceptorType.ServiceKey,
 							DonorType = UacDonorType.PermissionGroup,
-							ProjectId = key.ProjectId
+							ProjectId = null
 						});
 					}
 
