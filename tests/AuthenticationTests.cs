@@ -82,7 +82,7 @@ public class AuthenticationTests : IClassFixture<GatewayFactory>
         Assert.Null(verified["sessionInternal"]);
 
         var (_, renewed) = await Api.SendAsync(_client, HttpMethod.Post, "/api/v1/Authentication/Renew", token: token);
-        Assert.InRange((DateTimeOffset)renewed["validTo"] - DateTimeOffset.Now, TimeSpan.FromMinutes(59), TimeSpan.FromMinutes(61));
+        Assert.InRange((DateTimeOffset)renewed["validTo"] - DateTimeOffset.Now, TimeSpan.FromMinutes(479), TimeSpan.FromMinutes(481));
 
         Assert.Equal(200, (await Api.SendAsync(_client, HttpMethod.Delete, "/api/v1/Authentication", token: token)).Status);
         Assert.Equal("1207", (string)(await Api.SendAsync(_client, HttpMethod.Get, "/api/v1/Authentication/Verify", token: token)).Body["code"]);

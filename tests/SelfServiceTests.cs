@@ -165,6 +165,8 @@ public class SelfServiceTests : IClassFixture<GatewayFactory>
         var (created, readOnly) = await Api.SendAsync(_client, HttpMethod.Post, "/api/v1/Settings", new { key = "Test.ReadOnly", name = "RO", category = "Test", readOnly = true, value = 5 }, admin);
         Assert.Equal(201, created);
         var readOnlyId = (int)readOnly["id"];
+        Assert.Equal("1209", (string)(await Api.SendAsync(_client, HttpMethod.Put, "/api/v1/Settings", new { id = readOnlyId, key = "Test.ReadOnly", name = "RO", category = "Test", value = 6 }, admin)).Body["code"]);
+        Assert.Equal(5, (int)(await Api.SendAsync(_client, HttpMethod.Get, $"/api/v1/Settings/{readOnlyId}", token: admin)).Body["value"]);
 
         Assert.Equal(200, (await Api.SendAsync(_client, HttpMethod.Delete, $"/api/v1/Settings/{readOnlyId}", token: admin)).Status);
         Assert.Equal(404, (await Api.SendAsync(_client, HttpMethod.Get, $"/api/v1/Settings/{readOnlyId}", token: admin)).Status);

@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace JALTENIA.AuthGateway.Controllers;
 
 /// <summary>
-/// Settings by category, id or key.
+/// Settings by category, id or key. A setting marked ReadOnly is not updated from the API.
 /// </summary>
 public class SettingsController : BaseController
 {
@@ -238,6 +238,12 @@ public class SettingsController : BaseController
             if (!setting.IsSuccess)
             {
                 return ErrorResult(setting.ErrorMessage!);
+            }
+
+            // A read-only setting keeps the value it was seeded with.
+            if (setting.ResultObject!.ReadOnly)
+            {
+                return ErrorResult(_apiErrorResources.InsufficientPermissions());
             }
 
             var result = await _settingService.UpdateSettingAsync(body);

@@ -359,9 +359,8 @@ internal class AuthenticationService : IAuthenticationService
             return Result.Error<PublicSessionDto>(_resources.NotSignedIn());
         }
 
-        // Renewal always sets expiry to one hour from now, whatever UAC.SessionLifetime says. It
-        // can shorten a session that had a longer or unlimited lifetime.
-        session.ValidTo = DateTimeOffset.Now.AddHours(1);
+        var sessionLifetime = await _settings.GetAs<long>("UAC.SessionLifetime");
+        session.ValidTo = sessionLifetime == 0 ? DateTimeOffset.MaxValue : DateTimeOffset.Now.AddHours(sessionLifetime);
         await _sessionRepository.UpdateSessonAsync(session);
 
         return Result.Success(session.ToPublicApiModel<PublicSessionDto>());
