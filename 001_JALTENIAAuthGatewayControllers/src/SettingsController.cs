@@ -240,7 +240,7 @@ public class SettingsController : BaseController
                 return ErrorResult(setting.ErrorMessage!);
             }
 
-            // A read-only setting keeps the value it was seeded with.
+            // A read-only setting is not updated from the API (see SeedSetting.ReadOnly).
             if (setting.ResultObject!.ReadOnly)
             {
                 return ErrorResult(_apiErrorResources.InsufficientPermissions());
