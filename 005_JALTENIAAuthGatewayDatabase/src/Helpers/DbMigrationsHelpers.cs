@@ -497,9 +497,9 @@ namespace JALTENIA.AuthGateway.Database.Helpers
 
 						if (usr.GiveAllPermissions)
 						{
-							// The identity is found by username alone, and First throws when none
-							// has that name, which skips the permission grant.
-							var identity = context.Identities.Where(x => x.Name == usr.Username).First();
+							// The identity is found through the login edited above, and First throws
+							// when it has none, which skips the permission grant.
+							var identity = context.IdentityLogins.Where(x => x.LoginId == loginToEdit.Id).Select(x => x.Identity).First();
 							var perms = await context.Permissions.ToListAsync();
 
 							context.PermissionSets.RemoveRange(context.PermissionSets.Where(x => x.AcceptorType == UacAcceptorType.Identity && x.AcceptorId == identity.Id));
@@ -523,6 +523,8 @@ namespace JALTENIA.AuthGateway.Database.Helpers
 				}
 				catch
 				{
+					// What this user added and failed to save is dropped, so the next users save.
+					context.ChangeTracker.Clear();
 				}
 			}
 

@@ -78,8 +78,9 @@ public class IdentityRepository<TDbContext> : BaseRepository<TDbContext>, IIdent
     public virtual async Task<int> DeleteIdentityAsync(UacIdentity identity)
     {
         // The entity is loaded again by Id so that a detached instance from a no-tracking read can
-        // be removed. If no row matches, null is passed to Remove.
+        // be removed. If no row matches, nothing is deleted.
         var deleteEntry = await DbContext.Identities.SingleOrDefaultAsync(x => x.Id == identity.Id);
+        if (deleteEntry == null) return 0;
         DbContext.Remove(deleteEntry);
         return await AutoSaveChangesAsync();
     }
@@ -221,7 +222,7 @@ public class IdentityRepository<TDbContext> : BaseRepository<TDbContext>, IIdent
                                             .Where(x => x.IdentityId == identityId)
                                             .WhereIf(validAt.HasValue, searchCondition)
                                             .IncludeMany(includes)
-                                            .PageBy(x => x.IdentityId, page, pageSize)
+                                            .PageBy(x => x.ValidFrom, page, pageSize)
                                             .ToListAsync());
         identityLogins.TotalCount = await DbContext.IdentityLogins
                                             .Where(x => x.IdentityId == identityId)
@@ -272,6 +273,7 @@ public class IdentityRepository<TDbContext> : BaseRepository<TDbContext>, IIdent
         // share all four values.
         var deleteEntry = await DbContext.IdentityLogins
             .SingleOrDefaultAsync(x => x.IdentityId == identityLogin.IdentityId && x.LoginId == identityLogin.LoginId && x.ValidFrom == identityLogin.ValidFrom && x.ValidTo == identityLogin.ValidTo);
+        if (deleteEntry == null) return 0;
         DbContext.Remove(deleteEntry);
         return await AutoSaveChangesAsync();
     }

@@ -121,6 +121,7 @@ public class ProjectRepository<TDbContext>(TDbContext dbContext) : BaseRepositor
         // that Remove acts on the loaded row.
         await ClearProjectConfigAsync(project.Id);
         var proj = await DbContext.Projects.Where(x => x.Id == project.Id).SingleOrDefaultAsync();
+        if (proj == null) return 0;
         DbContext.Remove(proj);
         return await AutoSaveChangesAsync();
     }
@@ -154,6 +155,7 @@ public class ProjectRepository<TDbContext>(TDbContext dbContext) : BaseRepositor
              .Include(x => x.Config)
              .AsNoTracking()
              .SingleOrDefaultAsync();
+        if (project == null) return 0;
 
         if (project.Config == null)
         {
@@ -182,9 +184,9 @@ public class ProjectRepository<TDbContext>(TDbContext dbContext) : BaseRepositor
             // Loaded untracked so this read does not clash with a project instance that the caller
             // is about to attach.
             var prj = await DbContext.Projects.Where(x => x.Id == projectId).AsNoTracking().SingleOrDefaultAsync();
-            // When there is nothing to delete, pending changes are still saved, so the return
-            // value matches the other paths.
-            if (!prj.ConfigId.HasValue)
+            // When there is nothing to delete (no project or no config), pending changes are
+            // still saved, so the return value matches the other paths.
+            if (prj?.ConfigId == null)
                 return await AutoSaveChangesAsync();
             var config = await DbContext.Configs.Where(x => x.Id == prj.ConfigId).FirstOrDefaultAsync();
             if (config == null)
@@ -196,9 +198,8 @@ public class ProjectRepository<TDbContext>(TDbContext dbContext) : BaseRepositor
         }
         catch 
         {
-            // Any failure, including a missing project, yields 0 instead of an exception, so
-            // callers cannot tell it apart from nothing having been saved.
-            return 0;
+            // A failure reaches the caller, which does not go on as if the config were gone.
+            throw;
         }
     }
 }
