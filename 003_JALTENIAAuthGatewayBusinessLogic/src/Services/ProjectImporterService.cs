@@ -41,7 +41,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.ProjectImporter.Services
 
     public async Task<Result> ImportProject(ProjectJsonDto data, string filename)
     {
-      var transaction = this._projectRepository.DbContext.Database.BeginTransaction();
+      using var transaction = this._projectRepository.DbContext.Database.BeginTransaction();
 
       try
       {
@@ -147,7 +147,8 @@ namespace JALTENIA.AuthGateway.BusinessLogic.ProjectImporter.Services
               Login = new UacLogin()
               {
                 Name = user.Name,
-                PasswordHash = this._passwordHasher.HashPassword(user.Name),
+                // A random password that is handed to no one, so the login cannot be guessed.
+                PasswordHash = this._passwordHasher.HashPassword(Guid.NewGuid().ToString()),
                 ProjectId = project.Id
               },
               ValidFrom = DateTimeOffset.Now
