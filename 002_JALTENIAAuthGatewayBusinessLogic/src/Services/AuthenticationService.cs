@@ -171,15 +171,13 @@ internal class AuthenticationService : IAuthenticationService
 
         var login = logins2[0];
 
-        // now every identity mapping but not deleted
+        // now every identity mapping but not deleted nor anonymous
         var identityMappings = login.IdentityMappings.Where(x =>
             (x.ValidFrom == null || x.ValidFrom <= DateTimeOffset.Now) &&
             (x.ValidTo == null || x.ValidTo >= DateTimeOffset.Now) &&
-            !x.Identity.IsDeleted).ToList();
+            !x.Identity.IsDeleted &&
+            !x.Identity.IsAnonymous).ToList();
 
-        // This second filter drops the IsAnonymous check that the login filter used. An anonymous
-        // identity mapped to the same login still counts, and with it there are two mappings and
-        // the sign-in is refused.
         if (identityMappings.Count != 1)
         {
             // multiple identity mappings

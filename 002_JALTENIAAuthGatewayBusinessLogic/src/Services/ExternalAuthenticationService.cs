@@ -16,6 +16,7 @@ using JALTENIA.AuthGateway.Database.Shared.Entities.UAC.External;
 using JALTENIA.AuthGateway.Database.Shared.Entities.Logs;
 using JALTENIA.AuthGateway.Database.Shared.Enumerations;
 using System.IdentityModel.Tokens.Jwt;
+using Microsoft.IdentityModel.Tokens;
 
 namespace JALTENIA.AuthGateway.BusinessLogic.Services
 {
@@ -185,11 +186,13 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             await _externalProviderRepository.UpdateExternalLoginRequestAsync(loginRequest);
 
             var discovery = await GetDiscoveryDocument(loginRequest.Provider.DiscoveryUrl);
+            if (discovery.IsError)
+                return Result.Error<string>(_resources.FailedToFetchDiscoveryDocument());
 
-            var clientHandler = new HttpClientHandler();
+            using var clientHandler = new HttpClientHandler();
 
-            var client = new HttpClient(clientHandler);
-            var tokenRequest = new HttpRequestMessage(HttpMethod.Post, discovery.TokenEndpoint);
+            using var client = new HttpClient(clientHandler);
+            using var tokenRequest = new HttpRequestMessage(HttpMethod.Post, discovery.TokenEndpoint);
             var dictionary = new Dictionary<string, string>()
             {
                 { "client_id",     loginRequest.Provider.ClientId },
@@ -200,10 +203,23 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             };
             tokenRequest.Content = new FormUrlEncodedContent(dictionary);
 
-            var response = await client.SendAsync(tokenRequest);
+            using var response = await client.SendAsync(tokenRequest);
             var tokens = await ProtocolResponse.FromHttpResponseAsync<TokenResponse>(response, null);
+            if (tokens.IsError)
+                return Result.Error<string>(_resources.InvalidExternalRequest());
+
+            // The identity token must be signed by one of the provider's keys, issued by it for
+            // this client, unexpired, and carry the nonce sent with this request.
             var handler = new JwtSecurityTokenHandler();
-            var identityToken = handler.ReadJwtToken(tokens.IdentityToken);
+            handler.ValidateToken(tokens.IdentityToken, new TokenValidationParameters
+            {
+                ValidIssuer = discovery.Issuer,
+                ValidAudience = loginRequest.Provider.ClientId,
+                IssuerSigningKeys = new JsonWebKeySet(discovery.KeySet.RawData).GetSigningKeys()
+            }, out var validatedToken);
+            var identityToken = (JwtSecurityToken)validatedToken;
+            if (identityToken.Payload.Nonce != loginRequest.Id.ToString())
+                return Result.Error<string>(_resources.InvalidExternalRequest());
             var sub = identityToken.Subject;
             var externalLogin = await _externalProviderRepository.GetExternalLoginBySubAsync(loginRequest.ProviderId,
                 sub);
