@@ -49,6 +49,9 @@ public class ConfigurationTests : IClassFixture<GatewayFactory>
         Assert.Equal(404, (await Api.SendAsync(_client, HttpMethod.Get, $"/api/v1/Configuration/{id}", token: admin)).Status);
 
         Assert.Equal("1306", (string)(await Api.SendAsync(_client, HttpMethod.Post, "/api/v1/Configuration", new { content = "x" }, admin)).Body["code"]);
+        // Creating a template takes the same permission as changing one.
+        var (userStatus, userBody) = await CreateTemplateAsync(await Api.TokenAsync(_client, "gateway-dev-key", "user", "User123!"), "by-user.json", "{}");
+        Assert.Equal((401, "1209"), (userStatus, (string)userBody["code"]));
         Assert.Equal("1304", (string)(await Api.SendAsync(_client, HttpMethod.Get, $"/api/v1/Configuration/{Guid.Empty}", token: admin)).Body["code"]);
     }
 
@@ -92,10 +95,14 @@ public class ConfigurationTests : IClassFixture<GatewayFactory>
         var project = await ProjectIdAsync();
         await CreateTemplateAsync(admin, "listed.json", "{}");
 
-        var upload = new MultipartFormDataContent { { new StringContent("{ \"server\": \"gw\" }"), "file", "config.json" } };
-        var request = new HttpRequestMessage(HttpMethod.Post, $"/api/v1/Project/{project}/Config") { Content = upload };
-        request.Headers.Authorization = new("Bearer", admin);
-        Assert.Equal(200, (int)(await _client.SendAsync(request)).StatusCode);
+        async Task<int> UploadAsync(string token)
+        {
+            var upload = new MultipartFormDataContent { { new StringContent("{ \"server\": \"gw\" }"), "file", "config.json" } };
+            var request = new HttpRequestMessage(HttpMethod.Post, $"/api/v1/Project/{project}/Config") { Content = upload };
+            request.Headers.Authorization = new("Bearer", token);
+            return (int)(await _client.SendAsync(request)).StatusCode;
+        }
+        Assert.Equal(200, await UploadAsync(admin));
 
         var (_, config) = await Api.SendAsync(_client, HttpMethod.Get, $"/api/v1/Project/{project}/Config", token: admin);
         Assert.Equal("gw", (string)config["server"]);
@@ -104,6 +111,19 @@ public class ConfigurationTests : IClassFixture<GatewayFactory>
         var (_, available) = await Api.SendAsync(_client, HttpMethod.Get, "/api/v1/Configuration/Available", token: user);
         Assert.Contains(available, e => (int)e["entryType"] == 0 && (string)e["fileGuid"] == project.ToString());
         Assert.Contains(available, e => (int)e["entryType"] == 1 && (string)e["fileName"] == "listed.json");
+
+        // A session that has expired keeps its permissions but neither writes nor clears the config.
+        var (_, expired) = await Api.SignInAsync(_client, "gateway-admin-key", "admin", "Admin123!");
+        using (var scope = _factory.Services.CreateScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<UacDbContext>();
+            var session = await context.Sessions.SingleAsync(x => x.Id == Guid.Parse((string)expired["session"]["id"]));
+            session.ValidTo = DateTimeOffset.Now.AddMinutes(-1);
+            await context.SaveChangesAsync();
+        }
+        Assert.Equal(401, await UploadAsync((string)expired["token"]));
+        Assert.Equal("1207", (string)(await Api.SendAsync(_client, HttpMethod.Delete, $"/api/v1/Project/{project}/Config", token: (string)expired["token"])).Body["code"]);
+        Assert.Equal("gw", (string)(await Api.SendAsync(_client, HttpMethod.Get, $"/api/v1/Project/{project}/Config", token: admin)).Body["server"]);
 
         Assert.Equal(200, (await Api.SendAsync(_client, HttpMethod.Delete, $"/api/v1/Project/{project}/Config", token: admin)).Status);
         Assert.Equal(404, (await Api.SendAsync(_client, HttpMethod.Get, $"/api/v1/Project/{project}/Config", token: admin)).Status);

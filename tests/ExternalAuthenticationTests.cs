@@ -41,8 +41,8 @@ public class ExternalAuthenticationTests : IClassFixture<GatewayFactory>, IClass
         _client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
     }
 
-    private static string Login(string provider) =>
-        $"/api/v1/ExternalAuthentication/Login?serviceKey=gateway-dev-key&provider={provider}&returnUrl=http://127.0.0.1:5999/back";
+    private static string Login(string provider, string returnUrl = "http://127.0.0.1:5999/back") =>
+        $"/api/v1/ExternalAuthentication/Login?serviceKey=gateway-dev-key&provider={provider}&returnUrl={returnUrl}";
 
     /// <summary>
     /// Walks the redirects as a browser would, typing the user in at the provider's form, and
@@ -92,9 +92,18 @@ public class ExternalAuthenticationTests : IClassFixture<GatewayFactory>, IClass
     [Fact]
     public async Task UnknownProviderAndForeignStateAreRefused()
     {
-        var back = HttpUtility.ParseQueryString((await _client.GetAsync(Login("nope"))).Headers.Location!.Query);
+        var back = HttpUtility.ParseQueryString((await _client.GetAsync(Login("nope", "/back"))).Headers.Location!.OriginalString.Split('?')[1]);
         Assert.Equal("False", back["success"]);
         Assert.Contains("1102", back["error"]);
+
+        // A refused login goes back only to an address of the gateway itself; elsewhere it answers the error.
+        var (refusedStatus, refused) = await Api.SendAsync(_client, HttpMethod.Get, Login("nope"));
+        Assert.Equal((400, "1102"), (refusedStatus, (string)refused["code"]));
+
+        // A code the provider does not know ends in the request's own error, not the generic one.
+        var state = HttpUtility.ParseQueryString((await _client.GetAsync(Login("oidc"))).Headers.Location!.Query)["state"];
+        var unknownCode = HttpUtility.ParseQueryString((await _client.GetAsync($"/api/v1/ExternalAuthentication/Callback?code=unknown&state={state}")).Headers.Location!.Query);
+        Assert.Contains("1104", unknownCode["error"]);
 
         var (status, body) = await Api.SendAsync(_client, HttpMethod.Get, "/api/v1/ExternalAuthentication/Callback?code=x&state=not-a-request");
         Assert.Equal((int)HttpStatusCode.BadRequest, status);

@@ -91,6 +91,7 @@ public class ConfigurationController : BaseController
     [HttpPost]
     [ProducesResponseType(typeof(UacConfigJsonTemplate), StatusCodes.Status201Created)]
     [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
+    [JalteniaAuthorize([Permissions.ConfigUpdate])]
     public async Task<IActionResult> Post(
         [FromBody]
         UacConfigJsonTemplate? body

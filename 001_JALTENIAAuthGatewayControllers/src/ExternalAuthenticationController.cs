@@ -33,7 +33,7 @@ public class ExternalAuthenticationController : BaseController
     /// <param name="serviceKey">The service (client) key identifying the requesting application</param>
     /// <param name="returnUrl">The URL to redirect back to after authentication. Defaults to the Referer header if not provided.</param>
     /// <param name="provider">The name of the external authentication provider</param>
-    /// <returns>Redirect to the provider's login URL or back to the return URL with an error</returns>
+    /// <returns>Redirect to the provider's login URL, or back to a local return URL with an error; an error response otherwise</returns>
     [HttpGet("Login")]
     [JalteniaAnonymous]
     public async Task<IActionResult> LoginAsync([FromQuery] string serviceKey, [FromQuery] string returnUrl, [FromQuery] string provider)
@@ -47,6 +47,9 @@ public class ExternalAuthenticationController : BaseController
             if (result.IsSuccess)
                 return Redirect(result.ResultObject);
 
+            if (!Url.IsLocalUrl(returnBackTo))
+                return ErrorResult(result.ErrorMessage);
+
             return Redirect(CreateQueryUrl(returnBackTo, new Dictionary<string, object>
             {
                 {"success", false }, {"error", "Chyba " + result.ErrorMessage.Code + " - " + result.ErrorMessage.Description }
@@ -56,6 +59,9 @@ public class ExternalAuthenticationController : BaseController
         {
             Utils.LogException(e);
             var error = _apiErrorResources.GenericError();
+
+            if (!Url.IsLocalUrl(returnBackTo))
+                return ErrorResult(error);
 
             return Redirect(CreateQueryUrl(returnBackTo, new Dictionary<string, object>
             {

@@ -265,13 +265,12 @@ namespace JALTENIA.AuthGateway.Controllers
                 var valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess) return ErrorResult(valid.ErrorMessage);
 
-                // The user's existence is checked by userId alone, and the delete removes the
-                // user-identity links by userId. The route id is validated but not passed to
-                // either call.
+                // The user's existence is checked by userId alone, and the delete removes only
+                // the links between the user and the identity in the route.
                 var exists = await _identityService.GetUserAsync(userId);
                 if (!exists.IsSuccess) return ErrorResult(exists.ErrorMessage);
 
-                var result = await _identityService.DeleteUserIdentityByUserIdAsync(userId);
+                var result = await _identityService.DeleteUserIdentityByUserIdAsync(id, userId);
                 return Result(result, true);
             }
             catch
@@ -376,12 +375,12 @@ namespace JALTENIA.AuthGateway.Controllers
                 var valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess) return ErrorResult(valid.ErrorMessage);
 
-                // The lookup and the delete use loginId only. The route id is validated as
-                // non-empty but plays no further part.
+                // The lookup uses loginId only; the delete removes only the links between the
+                // login and the identity in the route.
                 var exists = await _identityService.GetLoginAsync(loginId);
                 if (!exists.IsSuccess) return ErrorResult(exists.ErrorMessage);
 
-                var result = await _identityService.DeleteIdentityLoginByLoginIdAsync(loginId);
+                var result = await _identityService.DeleteIdentityLoginByLoginIdAsync(id, loginId);
                 return Result(result, true);
             }
             catch

@@ -258,8 +258,9 @@ public class PermissionController : BaseController
             return Result(result, true);
 
         }
-        catch
+        catch (Exception ex)
         {
+            ex.LogException();
             return ErrorResult(_apiErrorResources.GenericError());
         }
     }

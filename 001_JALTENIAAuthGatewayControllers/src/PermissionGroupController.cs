@@ -414,8 +414,9 @@ namespace JALTENIA.AuthGateway.Controllers
 
                 return Result(result);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Utils.LogException(e);
                 return ErrorResult(_apiErrorResources.GenericError());
             }
         }

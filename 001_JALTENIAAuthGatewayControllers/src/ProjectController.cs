@@ -330,10 +330,6 @@ namespace JALTENIA.AuthGateway.Controllers
 
         }
 
-        /// <summary>
-        /// Unlike the other actions, this one and ClearConfig do not call VerifyTokenSessionAsync;
-        /// only the permission attribute applies.
-        /// </summary>
         [HttpPost("{id}/Config")]
         [JalteniaAuthorize("UAC.Project.EditConfig")]
         public async Task<IActionResult> UploadConfig([FromRoute] Guid id, IFormFile file)
@@ -348,6 +344,13 @@ namespace JALTENIA.AuthGateway.Controllers
                 if (file == null)
                 {
                     return ErrorResult(_apiErrorResources.FieldRequired("1365", nameof(file)));
+                }
+
+                //Verify auth token session
+                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                if (!valid.IsSuccess)
+                {
+                    return ErrorResult(valid.ErrorMessage);
                 }
                                
 
@@ -392,6 +395,13 @@ namespace JALTENIA.AuthGateway.Controllers
                 if (id == Guid.Empty)
                 {
                     return ErrorResult(_apiErrorResources.FieldRequired("1366", nameof(id)));
+                }
+
+                //Verify auth token session
+                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                if (!valid.IsSuccess)
+                {
+                    return ErrorResult(valid.ErrorMessage);
                 }                              
 
                 BusinessLogic.Shared.Helpers.Result result = await _projectService.ClearProjectConfigAsync(id);

@@ -116,12 +116,12 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
         }
 
         /// <summary>
-        /// Removes every identity link of the user with this id.
+        /// Removes the links of the user with this id to the identity.
         /// </summary>
-        public async Task<Result> DeleteUserIdentityByUserIdAsync(Guid identityUserId)
+        public async Task<Result> DeleteUserIdentityByUserIdAsync(Guid identityId, Guid identityUserId)
         {
             var links = await _identityRepository.DbContext.Set<UacUserIdentity>().AsNoTracking()
-                .Where(x => x.UserId == identityUserId)
+                .Where(x => x.IdentityId == identityId && x.UserId == identityUserId)
                 .ToListAsync();
             foreach (var link in links)
                 await _identityRepository.DeleteUserIdentityAsync(link);
@@ -183,12 +183,12 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
         }
 
         /// <summary>
-        /// Removes every identity link of the login with this id.
+        /// Removes the links of the login with this id to the identity.
         /// </summary>
-        public async Task<Result> DeleteIdentityLoginByLoginIdAsync(Guid identityLoginId)
+        public async Task<Result> DeleteIdentityLoginByLoginIdAsync(Guid identityId, Guid identityLoginId)
         {
             var links = await _identityRepository.DbContext.Set<UacIdentityLogin>().AsNoTracking()
-                .Where(x => x.LoginId == identityLoginId)
+                .Where(x => x.IdentityId == identityId && x.LoginId == identityLoginId)
                 .ToListAsync();
             foreach (var link in links)
                 await _identityRepository.DeleteIdentityLoginAsync(link);

@@ -24,9 +24,9 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces
         Task<Result> CreateIdentityUserAsync(Guid identityId, UacUserIdentity userIdentity);
         Task<Result<UacUser>> GetUserAsync(Guid userId);
         /// <summary>
-        /// Takes the id of the user whose links are removed, not the identity id.
+        /// Takes the identity id and the id of the user whose links to it are removed.
         /// </summary>
-        Task<Result> DeleteUserIdentityByUserIdAsync(Guid identityUserId);
+        Task<Result> DeleteUserIdentityByUserIdAsync(Guid identityId, Guid identityUserId);
 
         // -> Identity Logins
 
@@ -35,9 +35,9 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces
         Task<Result> UpdateIdentityLoginAsync(Guid identityId, UacIdentityLogin identityLogin);
         Task<Result<UacLogin>> GetLoginAsync(Guid userId);
         /// <summary>
-        /// Takes the id of the login whose links are removed, not the identity id.
+        /// Takes the identity id and the id of the login whose links to it are removed.
         /// </summary>
-        Task<Result> DeleteIdentityLoginByLoginIdAsync(Guid identityLoginId);
+        Task<Result> DeleteIdentityLoginByLoginIdAsync(Guid identityId, Guid identityLoginId);
 
         // -> Permission Sets
 
