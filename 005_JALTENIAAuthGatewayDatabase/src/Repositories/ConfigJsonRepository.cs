@@ -35,7 +35,8 @@ namespace JALTENIA.AuthGateway.Database.Repositories
             // The row is loaded again by Id so a detached or no-tracking template can be removed;
             // if no row matches, nothing is deleted.
             var data = await DbContext.ConfigJsonTemplates.Where(x => x.Id == template.Id).SingleOrDefaultAsync();
-            if (data == null) return 0;
+            if (data == null)
+                return 0;
             DbContext.Remove(data);
             return await AutoSaveChangesAsync();
         }

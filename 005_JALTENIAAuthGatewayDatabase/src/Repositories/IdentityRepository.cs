@@ -80,7 +80,8 @@ public class IdentityRepository<TDbContext> : BaseRepository<TDbContext>, IIdent
         // The entity is loaded again by Id so that a detached instance from a no-tracking read can
         // be removed. If no row matches, nothing is deleted.
         var deleteEntry = await DbContext.Identities.SingleOrDefaultAsync(x => x.Id == identity.Id);
-        if (deleteEntry == null) return 0;
+        if (deleteEntry == null)
+            return 0;
         DbContext.Remove(deleteEntry);
         return await AutoSaveChangesAsync();
     }
@@ -273,7 +274,8 @@ public class IdentityRepository<TDbContext> : BaseRepository<TDbContext>, IIdent
         // share all four values.
         var deleteEntry = await DbContext.IdentityLogins
             .SingleOrDefaultAsync(x => x.IdentityId == identityLogin.IdentityId && x.LoginId == identityLogin.LoginId && x.ValidFrom == identityLogin.ValidFrom && x.ValidTo == identityLogin.ValidTo);
-        if (deleteEntry == null) return 0;
+        if (deleteEntry == null)
+            return 0;
         DbContext.Remove(deleteEntry);
         return await AutoSaveChangesAsync();
     }

@@ -121,7 +121,8 @@ public class ProjectRepository<TDbContext>(TDbContext dbContext) : BaseRepositor
         // that Remove acts on the loaded row.
         await ClearProjectConfigAsync(project.Id);
         var proj = await DbContext.Projects.Where(x => x.Id == project.Id).SingleOrDefaultAsync();
-        if (proj == null) return 0;
+        if (proj == null)
+            return 0;
         DbContext.Remove(proj);
         return await AutoSaveChangesAsync();
     }
@@ -155,7 +156,8 @@ public class ProjectRepository<TDbContext>(TDbContext dbContext) : BaseRepositor
              .Include(x => x.Config)
              .AsNoTracking()
              .SingleOrDefaultAsync();
-        if (project == null) return 0;
+        if (project == null)
+            return 0;
 
         if (project.Config == null)
         {

@@ -107,7 +107,8 @@ public class ServiceKeyRepository<TDbContext>(TDbContext dbContext) : BaseReposi
         // The key is reloaded as a tracked entity by id, so the caller's instance may be a
         // detached copy.
         var ky = await DbContext.ServiceKeys.Where(x => x.Id == key.Id).SingleOrDefaultAsync();
-        if (ky == null) return 0;
+        if (ky == null)
+            return 0;
         DbContext.Remove(ky);
         return await AutoSaveChangesAsync();
     }
