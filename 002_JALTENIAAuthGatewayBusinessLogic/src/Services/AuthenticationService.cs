@@ -61,7 +61,7 @@ internal class AuthenticationService : IAuthenticationService
     public async Task<Result<AuthenticateResponseDto>> AuthenticateAsync(string issuer, AuthenticateDto body, string ip)
     {
         // Check if non-anonymous login is enabled
-        if (!await _settings.GetAs<bool>("UAC.Login.Enabled"))
+        if (!await _settings.GetAs<bool>(SettingsRegistry.UAC_Login_Enabled))
         {
             return Result.Error<AuthenticateResponseDto>(_resources.LoginNotEnabled());
         }
@@ -71,9 +71,9 @@ internal class AuthenticationService : IAuthenticationService
         if (serviceKey == null)
         {
             // Service key does not exist
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, body.ServiceKey, body.Username, ip, LogLoginStatus.FailureInvalidServiceKey, "Jaltenia"));
+                    LoginLog.New(null, body.ServiceKey, body.Username, ip, LogLoginStatus.FailureInvalidServiceKey, LoginLog.LoginMethods.Jaltenia));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidServiceKey());
         }
@@ -81,9 +81,9 @@ internal class AuthenticationService : IAuthenticationService
         if (!serviceKey.Enabled)
         {
             // Service key disabled
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureServiceKeyDisabled, "Jaltenia"));
+                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureServiceKeyDisabled, LoginLog.LoginMethods.Jaltenia));
 
             return Result.Error<AuthenticateResponseDto>(_resources.DisabledServiceKey());
         }
@@ -91,9 +91,9 @@ internal class AuthenticationService : IAuthenticationService
         if (string.IsNullOrEmpty(body.Username) || string.IsNullOrEmpty(body.Password))
         {
             // Username and/or password empty
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.FailureEmptyUserOrPassword, "Jaltenia"));
+                    LogLoginStatus.FailureEmptyUserOrPassword, LoginLog.LoginMethods.Jaltenia));
 
             return Result.Error<AuthenticateResponseDto>(_resources.EmptyUsernameOrPassword());
         }
@@ -104,9 +104,9 @@ internal class AuthenticationService : IAuthenticationService
         if (logins.Count == 0)
         {
             // Username does not exist
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.FailureUserNotFound, "Jaltenia"));
+                    LogLoginStatus.FailureUserNotFound, LoginLog.LoginMethods.Jaltenia));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidUsernameOrPassword());
         }
@@ -116,9 +116,9 @@ internal class AuthenticationService : IAuthenticationService
         if (!unlockedLogins.Any())
         {
             // user locked out
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.FailureLockedOut, "Jaltenia"));
+                    LogLoginStatus.FailureLockedOut, LoginLog.LoginMethods.Jaltenia));
 
             return Result.Error<AuthenticateResponseDto>(_resources.UserLockedOut());
         }
@@ -128,9 +128,9 @@ internal class AuthenticationService : IAuthenticationService
         if (!unlockedLogins.Any())
         {
             // Project does not exist
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureInvalidProject, "Jaltenia"));
+                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureInvalidProject, LoginLog.LoginMethods.Jaltenia));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidProject());
         }
@@ -148,9 +148,9 @@ internal class AuthenticationService : IAuthenticationService
         if (!unlockedLogins.Any())
         {
             // No identity mappings the are visible
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureIdentityNotFound, "Jaltenia"));
+                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureIdentityNotFound, LoginLog.LoginMethods.Jaltenia));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidIdentityMapping());
         }
@@ -162,9 +162,9 @@ internal class AuthenticationService : IAuthenticationService
         if (logins2.Count != 1)
         {
             // multiple logins
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureIdentityNotFound, "Jaltenia"));
+                    LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureIdentityNotFound, LoginLog.LoginMethods.Jaltenia));
 
             return Result.Error<AuthenticateResponseDto>(_resources.CannotDeremineIdentity());
         }
@@ -181,9 +181,9 @@ internal class AuthenticationService : IAuthenticationService
         if (identityMappings.Count != 1)
         {
             // multiple identity mappings
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(
-                    LoginLog.New(null, serviceKey.Key, login.Name, ip, LogLoginStatus.FailureIdentityNotFound, "Jaltenia"));
+                    LoginLog.New(null, serviceKey.Key, login.Name, ip, LogLoginStatus.FailureIdentityNotFound, LoginLog.LoginMethods.Jaltenia));
 
             return Result.Error<AuthenticateResponseDto>(_resources.CannotDeremineIdentity());
         }
@@ -205,8 +205,8 @@ internal class AuthenticationService : IAuthenticationService
             }
 
             login.AccessFailedCount += 1;
-            var maxFailed = await _settings.GetAs<long>("UAC.MaxFailedLoginAttempts");
-            var lockoutDuration = await _settings.GetAs<long>("UAC.LockoutDuration");
+            var maxFailed = await _settings.GetAs<long>(SettingsRegistry.UAC_MaxFailedLoginAttempts);
+            var lockoutDuration = await _settings.GetAs<long>(SettingsRegistry.UAC_LockoutDuration);
 
             // AccessFailedCount is checked against maxFailed only after this attempt is counted,
             // so with a limit of 5 the fifth wrong password locks the login. The same comparison
@@ -220,10 +220,10 @@ internal class AuthenticationService : IAuthenticationService
             await _identityRepository.UpdateLoginAsync(login);
 
 
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, login.Name, ip,
                     login.AccessFailedCount >= maxFailed ? LogLoginStatus.FailureInvalidPasswordAccountBlocked : LogLoginStatus.FailureInvalidPassword,
-                    "Jaltenia"));
+                    LoginLog.LoginMethods.Jaltenia));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidUsernameOrPassword());
         }
@@ -246,14 +246,14 @@ internal class AuthenticationService : IAuthenticationService
         }
 
         // get identity UUID
-        var sessionLifetime = await _settings.GetAs<long>("UAC.SessionLifetime");
+        var sessionLifetime = await _settings.GetAs<long>(SettingsRegistry.UAC_SessionLifetime);
         var identity = await _identityRepository.GetIdentityAsync(identityMapping.IdentityId);
         var groups = new List<UacPermissionGroup>();
 
-        var groupIds = new List<string> { "def_general", "def_user" };
+        var groupIds = new List<string> { DefaultGroupIds.General, DefaultGroupIds.User };
         // Only system identities also get def_root. The same flag is passed on when the session
         // permission set is built.
-        if (identity.IsSystem) groupIds.Add("def_root");
+        if (identity.IsSystem) groupIds.Add(DefaultGroupIds.Root);
 
         foreach (var s in groupIds)
         {
@@ -295,11 +295,11 @@ internal class AuthenticationService : IAuthenticationService
             : await _projectRepository.GetProjectAsync(serviceKey.ProjectId.Value);
         
         // Audit logs
-        if (await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+        if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
             await _logRepository.AddLoginLogAsync(LoginLog.New(project?.Name, serviceKey.Key, login.Name, ip,
                 passwordsMatch == PasswordVerificationResult.SuccessRehashNeeded
                     ? LogLoginStatus.SuccessRehashedPassword
-                    : LogLoginStatus.Success, "Jaltenia"));
+                    : LogLoginStatus.Success, LoginLog.LoginMethods.Jaltenia));
 
         
         // prepare response
@@ -357,7 +357,7 @@ internal class AuthenticationService : IAuthenticationService
             return Result.Error<PublicSessionDto>(_resources.NotSignedIn());
         }
 
-        var sessionLifetime = await _settings.GetAs<long>("UAC.SessionLifetime");
+        var sessionLifetime = await _settings.GetAs<long>(SettingsRegistry.UAC_SessionLifetime);
         session.ValidTo = sessionLifetime == 0 ? DateTimeOffset.MaxValue : DateTimeOffset.Now.AddHours(sessionLifetime);
         await _sessionRepository.UpdateSessonAsync(session);
 
@@ -407,7 +407,7 @@ internal class AuthenticationService : IAuthenticationService
         string ip)
     {
         // Check if anonymous login is enabled
-        if (!await _settings.GetAs<bool>("UAC.AnonLogin.Enabled"))
+        if (!await _settings.GetAs<bool>(SettingsRegistry.UAC_AnonymousLogin_Enabled))
         {
             return Result.Error<AuthenticateResponseDto>(_resources.LoginNotEnabled());
         }
@@ -417,10 +417,10 @@ internal class AuthenticationService : IAuthenticationService
         if (serviceKey == null)
         {
             // Service key does not exist
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
                 await _logRepository.AddLoginLogAsync(
                     LoginLog.New(null, body.ServiceKey, body.Username, ip, LogLoginStatus.FailureInvalidServiceKey,
-                        "Jaltenia Anonymous"));
+                        LoginLog.LoginMethods.Anonymous));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidServiceKey());
         }
@@ -428,10 +428,10 @@ internal class AuthenticationService : IAuthenticationService
         if (!serviceKey.Enabled)
         {
             // Service key disabled
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
                 await _logRepository.AddLoginLogAsync(
                     LoginLog.New(null, serviceKey.Key, body.Username, ip, LogLoginStatus.FailureServiceKeyDisabled,
-                        "Jaltenia Anonymous"));
+                        LoginLog.LoginMethods.Anonymous));
 
             return Result.Error<AuthenticateResponseDto>(_resources.DisabledServiceKey());
         }
@@ -439,9 +439,9 @@ internal class AuthenticationService : IAuthenticationService
         if (string.IsNullOrEmpty(body.Username))
         {
             // Username empty
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.FailureEmptyUserOrPassword, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureEmptyUserOrPassword, LoginLog.LoginMethods.Anonymous));
 
             return Result.Error<AuthenticateResponseDto>(_resources.EmptyUsernameOrPassword());
         }
@@ -451,9 +451,9 @@ internal class AuthenticationService : IAuthenticationService
         if (logins.Count == 0)
         {
             // Username does not exist
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.FailureUserNotFound, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureUserNotFound, LoginLog.LoginMethods.Anonymous));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidUsernameOrPassword());
         }
@@ -463,9 +463,9 @@ internal class AuthenticationService : IAuthenticationService
         if (!unlockedLogins.Any())
         {
             // user locked out
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.FailureLockedOut, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureLockedOut, LoginLog.LoginMethods.Anonymous));
 
             return Result.Error<AuthenticateResponseDto>(_resources.UserLockedOut());
         }
@@ -475,9 +475,9 @@ internal class AuthenticationService : IAuthenticationService
         if (!unlockedLogins.Any())
         {
             // Project does not exist
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.FailureInvalidProject, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureInvalidProject, LoginLog.LoginMethods.Anonymous));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidProject());
         }
@@ -495,9 +495,9 @@ internal class AuthenticationService : IAuthenticationService
         if (!unlockedLogins.Any())
         {
             // No identity mappings the are visible
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.FailureIdentityNotFound, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureIdentityNotFound, LoginLog.LoginMethods.Anonymous));
 
             return Result.Error<AuthenticateResponseDto>(_resources.InvalidIdentityMapping());
         }
@@ -507,9 +507,9 @@ internal class AuthenticationService : IAuthenticationService
         if (logins2.Count != 1)
         {
             // multiple logins
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, body.Username, ip,
-                    LogLoginStatus.FailureIdentityNotFound, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureIdentityNotFound, LoginLog.LoginMethods.Anonymous));
 
             return Result.Error<AuthenticateResponseDto>(_resources.CannotDeremineIdentity());
         }
@@ -524,9 +524,9 @@ internal class AuthenticationService : IAuthenticationService
         if (identityMappings.Count != 1)
         {
             // multiple identity mappings
-            if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
+            if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey.Key, login.Name, ip,
-                    LogLoginStatus.FailureIdentityNotFound, "Jaltenia Anonymous"));
+                    LogLoginStatus.FailureIdentityNotFound, LoginLog.LoginMethods.Anonymous));
 
             return Result.Error<AuthenticateResponseDto>(_resources.CannotDeremineIdentity());
         }
@@ -542,16 +542,16 @@ internal class AuthenticationService : IAuthenticationService
         }
 
         // Get identity UUID
-        var sessionLifetime = await _settings.GetAs<long>("UAC.SessionLifetime");
+        var sessionLifetime = await _settings.GetAs<long>(SettingsRegistry.UAC_SessionLifetime);
         var identity = await _identityRepository.GetIdentityAsync(identityMapping.IdentityId);
         var groups = new List<UacPermissionGroup>();
 
         // Anonymous sessions get def_anonymous where user sessions get def_user.
         var groupKeys = new List<string>
-            { "def_general", "def_anonymous" };
+            { DefaultGroupIds.General, DefaultGroupIds.Anonymous };
         if (identity.IsSystem)
         {
-            groupKeys.Add("def_root");
+            groupKeys.Add(DefaultGroupIds.Root);
         }
 
         foreach (var s in groupKeys)
@@ -590,9 +590,9 @@ internal class AuthenticationService : IAuthenticationService
             : await _projectRepository.GetProjectAsync(serviceKey.ProjectId.Value);
 
         // Audit logs
-        if (await _settings.GetAs<bool>("UAC.AuditLogging.AnonLogin.Enabled"))
+        if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
             await _logRepository.AddLoginLogAsync(LoginLog.New(project?.Name, serviceKey.Key, login.Name, ip,
-                LogLoginStatus.Success, "Jaltenia Anonymous"));
+                LogLoginStatus.Success, LoginLog.LoginMethods.Anonymous));
         
         // prepare response
         var token = await _tokenBuilder.BuildTokenAsync(issuer, body.Username, session.IdentityId, session.ProjectId,

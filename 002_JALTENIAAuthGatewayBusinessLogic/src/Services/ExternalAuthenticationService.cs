@@ -78,7 +78,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             if (key == null)
             {
                 Console.WriteLine("[SZDBG] Invalid service key ... OUT");
-                if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+                if(await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                     await _logRepository.AddLoginLogAsync(LoginLog.New(null, serviceKey, null, ip, LogLoginStatus.FailureInvalidServiceKey, providerKey));
                 return Result.Error<string>(_resources.InvalidServiceKey());
             }
@@ -86,7 +86,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             if (!key.Enabled)
             {
                 Console.WriteLine("[SZDBG] Disabled service key ... OUT");
-                if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+                if(await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                     await _logRepository.AddLoginLogAsync(LoginLog.New(null, key.Key, null, ip, LogLoginStatus.FailureServiceKeyDisabled, providerKey));
                 return Result.Error<string>(_resources.DisabledServiceKey());
             }
@@ -95,7 +95,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             if (provider == null)
             {
                 Console.WriteLine("[SZDBG] Invalid provider ... OUT");
-                if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+                if(await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                     await _logRepository.AddLoginLogAsync(LoginLog.New(null, key.Key, null, ip, LogLoginStatus.FailureInvalidExternalProvider, providerKey));
                 return Result.Error<string>(_resources.ExternalProviderNotFound());
             }
@@ -117,7 +117,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
                     Console.WriteLine(discovery.Exception.StackTrace);
                 }
 
-                if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+                if(await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                     await _logRepository.AddLoginLogAsync(LoginLog.New(null, key.Key, null, ip, LogLoginStatus.FailureInvalidExternalProvider, providerKey));
                 return Result.Error<string>(_resources.FailedToFetchDiscoveryDocument());
             }
@@ -155,7 +155,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
         {
             if (!Guid.TryParse(rawState, out var state))
             {
-                if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+                if(await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                     await _logRepository.AddLoginLogAsync(LoginLog.New(null, null, null, ip, LogLoginStatus.FailureInvalidExternalLoginRequestState, null));
                 return Result.Error<string>(_resources.InvalidExternalRequest());
             }
@@ -169,7 +169,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             
             if (loginRequest == null)
             {
-                if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+                if(await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                     await _logRepository.AddLoginLogAsync(LoginLog.New(null, null, null, ip, LogLoginStatus.FailureInvalidExternalLoginRequestState, null));
                 return Result.Error<string>(_resources.InvalidExternalRequest());
             } 
@@ -177,7 +177,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             
             if (loginRequest.State != ExternalLoginRequestState.Pending)
             {
-                if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+                if(await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                     await _logRepository.AddLoginLogAsync(LoginLog.New(loginRequest.ServiceKey.Project?.Name, loginRequest.ServiceKey.Key, null, ip, LogLoginStatus.FailureInvalidExternalLoginRequestState, loginRequest.Provider.Key));
                 return Result.Error<string>(_resources.InvalidExternalRequest());
             }
@@ -300,10 +300,10 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
                     groups.Add(g);
             }
 
-            var defaultRoles = new List<string>() { "def_general", "def_userex" };
+            var defaultRoles = new List<string>() { DefaultGroupIds.General, DefaultGroupIds.External };
 
             if (identity.IsSystem)
-                defaultRoles.Add("def_root");
+                defaultRoles.Add(DefaultGroupIds.Root);
 
             foreach (var roleName in defaultRoles)
             {
@@ -335,7 +335,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
 
             await _permissionRepository.BuildSessionPermissionSet(session, identity.IsSystem);
 
-            if(await _settings.GetAs<bool>("UAC.AuditLogging.Login.Enabled"))
+            if(await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
                 await _logRepository.AddLoginLogAsync(LoginLog.New(
                     loginRequest.ServiceKey.Project?.Name,
                     loginRequest.ServiceKey.Key,

@@ -35,7 +35,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             permission.Id = await _permissionRepository.AddPermissionAsync(permission);
             // The permission is stored before the group lookup because linking needs the new ID.
             // If no "def_root" group exists, the permission is still created, just left unlinked.
-            var group = await _permissionRepository.GetPermissionGroupByNameAsync("def_root");
+            var group = await _permissionRepository.GetPermissionGroupByNameAsync(DefaultGroupIds.Root);
             if (group != null)
                 await _permissionRepository.AddPermissionGroupPermissionAsync(group.Id, permission.Id);
             return Result.Success(permission);

@@ -2,13 +2,14 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using JALTENIA.AuthGateway.Database.Shared.Enumerations;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.Logs
 {
     /// <summary>
     /// Log rows live in a separate log context from the UAC tables.
     /// </summary>
-    [Table("UAC_Log_Logins")]
+    [Table(TableConsts.UacLogLogins)]
     public class LoginLog
     {
         [Key]

@@ -2,13 +2,14 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary>
 /// Represents the configuration file for connecting to a project.
 /// </summary>
-[Table("UAC_ConfigJsonTemplate")]
+[Table(TableConsts.UacConfigJsonTemplate)]
 [Index(nameof(Filename), nameof(ProjectId), IsUnique = true)]
 public class UacConfigJsonTemplate
 {

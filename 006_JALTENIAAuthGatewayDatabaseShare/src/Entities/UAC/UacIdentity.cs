@@ -4,6 +4,7 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using JALTENIA.AuthGateway.Database.Shared.Entities.UAC.External;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
@@ -11,7 +12,7 @@ namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 /// An identity whose Name is unique across all identities, reachable through user, login, session
 /// and external login mappings.
 /// </summary>
-[Table("UAC_Identity")]
+[Table(TableConsts.UacIdentity)]
 [Index(nameof(Name), IsUnique = true)]
 public class UacIdentity
 {

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
@@ -9,7 +10,7 @@ namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 /// Links a login to an identity for an optional validity window; a null bound leaves that side of
 /// the window open.
 /// </summary>
-[Table("UAC_IdentityLogin")]
+[Table(TableConsts.UacIdentityLogin)]
 [Index(nameof(LoginId), nameof(IdentityId), nameof(ValidFrom), nameof(ValidTo), IsUnique = true)]
 public class UacIdentityLogin
 {

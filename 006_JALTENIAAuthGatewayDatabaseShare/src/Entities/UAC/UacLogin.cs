@@ -4,13 +4,14 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary>
 /// Name is unique per project, so the same login name can exist in different projects.
 /// </summary>
-[Table("UAC_Login")]
+[Table(TableConsts.UacLogin)]
 [Index(nameof(Name), nameof(ProjectId), IsUnique = true)]
 public class UacLogin
 {

@@ -1,13 +1,14 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary>
 /// One row per command run by an identity, with its execution time.
 /// </summary>
-[Table("UAC_LokiCommandHistory")]
+[Table(TableConsts.UacLokiCommandHistory)]
 public class UacLokiCommandHistory
 {
     [Key] public Guid Id { get; set; }

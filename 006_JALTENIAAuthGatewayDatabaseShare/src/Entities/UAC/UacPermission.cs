@@ -3,11 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary> UAC security permissions </summary>
-[Table("UAC_Permission")]
+[Table(TableConsts.UacPermission)]
 [Index(nameof(Name), IsUnique = true)]
 public class UacPermission
 {

@@ -3,12 +3,13 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 
 /// <summary> UAC security permission groups </summary>
-[Table("UAC_PermissionGroup")]
+[Table(TableConsts.UacPermissionGroup)]
 [Index(nameof(Name), IsUnique = true)]
 public class UacPermissionGroup
 {

@@ -1,10 +1,11 @@
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary> Many to Many Mapping between Permissions and PermissionGroups </summary>
-[Table("UAC_PermissionGroupPermission")]
+[Table(TableConsts.UacPermissionGroupPermission)]
 public class UacPermissionGroupPermission
 {
     /// <summary>

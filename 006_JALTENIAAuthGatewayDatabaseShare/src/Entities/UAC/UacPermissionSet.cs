@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using JALTENIA.AuthGateway.Database.Shared.Enumerations;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
@@ -16,7 +17,7 @@ namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 /// </para>
 /// 
 /// </summary>
-[Table("UAC_PermissionSet")]
+[Table(TableConsts.UacPermissionSet)]
 [Index(nameof(DonorId), nameof(AcceptorId), nameof(ProjectId), IsUnique = true)]
 public class UacPermissionSet
 {

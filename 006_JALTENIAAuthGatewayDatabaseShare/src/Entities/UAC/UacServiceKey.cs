@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary>
 /// Key is unique across all projects and at most 64 characters long.
 /// </summary>
-[Table("UAC_ServiceKey")]
+[Table(TableConsts.UacServiceKey)]
 [Index(nameof(Key), IsUnique = true)]
 public class UacServiceKey
 {

@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary>
 /// A session binds an identity to the service key it was opened with, optionally within a project.
 /// </summary>
-[Table("UAC_Session")]
+[Table(TableConsts.UacSession)]
 public class UacSession
 {
     [Key] public Guid Id { get; set; }

@@ -1,12 +1,13 @@
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary>
 /// Table name differs from the class name; queries against the table must use this one.
 /// </summary>
-[Table("UAC_SessionPermissionSet")]
+[Table(TableConsts.UacSessionPermissionSet)]
 public class UacSessionPermission
 {
     /// <summary>

@@ -2,13 +2,14 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary>
 /// Settings are looked up by their unique Key; Id is an int, not a Guid.
 /// </summary>
-[Table("UAC_Settings")]
+[Table(TableConsts.UacSettings)]
 [Index(nameof(Key), IsUnique = true)]
 public class UacSetting
 {

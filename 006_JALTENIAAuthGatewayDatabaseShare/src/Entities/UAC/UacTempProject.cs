@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary>
 /// A project groups service keys, permission sets and logins under a domain and name.
 /// </summary>
-[Table("UAC_TempProject")]
+[Table(TableConsts.UacTempProject)]
 public class UacTempProject
 {
     [Key] public Guid Id { get; set; }

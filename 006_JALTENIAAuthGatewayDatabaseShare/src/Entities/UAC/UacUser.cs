@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary>
 /// Personal details are all optional; identities reach a user only through the mapping table.
 /// </summary>
-[Table("UAC_User")]
+[Table(TableConsts.UacUser)]
 public class UacUser
 {
     [Key] public Guid Id { get; set; }

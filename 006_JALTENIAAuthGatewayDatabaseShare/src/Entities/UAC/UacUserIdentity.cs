@@ -2,13 +2,14 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 
 /// <summary>
 /// Same validity-window pattern as the identity-login mapping, keyed on user and identity.
 /// </summary>
-[Table("UAC_UserIdentity")]
+[Table(TableConsts.UacUserIdentity)]
 [Index(nameof(UserId), nameof(IdentityId), nameof(ValidFrom), nameof(ValidTo), IsUnique = true)]
 public class UacUserIdentity
 {

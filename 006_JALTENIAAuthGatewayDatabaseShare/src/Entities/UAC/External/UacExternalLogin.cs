@@ -2,11 +2,12 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC.External;
 
 /// <summary> Determines the Identity from OpenID sub claim of SSO providers like Azure </summary>
-[Table("UAC_ExternalLogin")]
+[Table(TableConsts.UacExternalLogin)]
 [Index(nameof(ProviderId), nameof(Sub), nameof(IdentityId), IsUnique = true)]
 public class UacExternalLogin
 {

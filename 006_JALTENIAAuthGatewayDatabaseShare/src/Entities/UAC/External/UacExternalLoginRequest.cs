@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using JALTENIA.AuthGateway.Database.Shared.Enumerations;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC.External;
 
@@ -11,7 +12,7 @@ namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC.External;
 /// <para> It is also a requirement that the service key used to get the state parameter has to be the same when the
 /// callback endpoint is called.</para>
 /// </summary>
-[Table("UAC_ExternalLoginRequest")]
+[Table(TableConsts.UacExternalLoginRequest)]
 public class UacExternalLoginRequest
 {
     /// <summary>

@@ -2,12 +2,13 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
+using JALTENIA.AuthGateway.Database.Shared.Constants;
 
 namespace JALTENIA.AuthGateway.Database.Shared.Entities.UAC.External;
 /// <summary>
 /// Key is unique and identifies the provider.
 /// </summary>
-[Table("UAC_ExternalProvider")]
+[Table(TableConsts.UacExternalProvider)]
 [Index(nameof(Key), IsUnique = true)]
 public class UacExternalProvider
 {
