@@ -1,5 +1,6 @@
 using JALTENIA.AuthGateway.BusinessLogic.Resources.Interfaces;
 using JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces;
+using JALTENIA.AuthGateway.BusinessLogic.Shared.Helpers;
 using JALTENIA.AuthGateway.Database.Extensions.Common;
 using JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 using JALTENIA.AuthGateway.Middleware;
@@ -25,7 +26,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpGet]
         [ProducesResponseType(typeof(PagedList<UacIdentity>), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Read" })]
         public async Task<IActionResult> Get(string? search, int page = 1, int pageSize = 10, [FromQuery] string[]? include = null)
         {
@@ -50,8 +51,8 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpGet("{id}")]
         [ProducesResponseType(typeof(UacIdentity), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status404NotFound)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status404NotFound)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Read" })]
         public async Task<IActionResult> Get(Guid id)
         {
@@ -76,7 +77,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpPost]
         [ProducesResponseType(typeof(UacIdentity), StatusCodes.Status201Created)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Create" })]
         public async Task<IActionResult> Post([FromBody] UacIdentity body)
         {
@@ -115,7 +116,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpPut]
         [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Update" })]
         public async Task<IActionResult> Put([FromBody] UacIdentity body)
         {
@@ -173,7 +174,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpDelete("{id}")]
         [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Delete" })]
         public async Task<IActionResult> Delete(Guid id)
         {
@@ -201,8 +202,8 @@ namespace JALTENIA.AuthGateway.Controllers
         #region Users
         [HttpGet("{id}/Users")]
         [ProducesResponseType(typeof(PagedList<UacUserIdentity>), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status404NotFound)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status404NotFound)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Read" })]
         public async Task<IActionResult> GetUsers(Guid id, DateTimeOffset? validAt = null, int page = 1, int pageSize = 10, [FromQuery] string[]? include = null)
         {
@@ -224,7 +225,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpPost("{id}/Users")]
         [ProducesResponseType(typeof(UacUserIdentity), StatusCodes.Status201Created)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Create" })]
         public async Task<IActionResult> PostUser(Guid id, [FromBody] UacUserIdentity body)
         {
@@ -253,7 +254,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpDelete("{id}/Users/{userId}")]
         [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Delete" })]
         public async Task<IActionResult> DeleteUser(Guid id, Guid userId)
         {
@@ -283,8 +284,8 @@ namespace JALTENIA.AuthGateway.Controllers
         #region Logins
         [HttpGet("{id}/Logins")]
         [ProducesResponseType(typeof(PagedList<UacIdentityLogin>), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status404NotFound)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status404NotFound)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Read" })]
         public async Task<IActionResult> GetLogins(Guid id, DateTimeOffset? validAt = null, int page = 1, int pageSize = 10, [FromQuery] string[]? include = null)
         {
@@ -306,7 +307,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpPost("{id}/Logins")]
         [ProducesResponseType(typeof(UacUserIdentity), StatusCodes.Status201Created)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Create" })]
         public async Task<IActionResult> PostLogin(Guid id, [FromBody] UacIdentityLogin body)
         {
@@ -334,7 +335,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpPut("{id}/Logins")]
         [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Update" })]
         public async Task<IActionResult> UpdateLogin(Guid id, [FromBody] UacIdentityLogin body)
         {
@@ -363,7 +364,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpDelete("{id}/Logins/{loginId}")]
         [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Delete" })]
         public async Task<IActionResult> DeleteLogin(Guid id, Guid loginId)
         {
@@ -393,8 +394,8 @@ namespace JALTENIA.AuthGateway.Controllers
         #region Permissions
         [HttpGet("{id}/Permissions")]
         [ProducesResponseType(typeof(List<UacPermissionSet>), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status404NotFound)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status404NotFound)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Read" })]
         public async Task<IActionResult> GetPermissions(Guid id, [FromQuery] Guid? project, [FromQuery] string[]? include = null)
         {
@@ -421,7 +422,7 @@ namespace JALTENIA.AuthGateway.Controllers
         }
         [HttpPut("{id}/Permissions")]
         [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ErrorMessage), StatusCodes.Status400BadRequest)]
         [JalteniaAuthorize(new[] { "UAC.Identity.Update" })]
         public async Task<IActionResult> UpdatePermissions(Guid id, [FromBody] List<UacPermissionSet> body, [FromQuery] Guid? project = null)
         {

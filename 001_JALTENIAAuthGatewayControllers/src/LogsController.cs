@@ -1,5 +1,6 @@
 using JALTENIA.AuthGateway.BusinessLogic.Resources.Interfaces;
 using JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces;
+using JALTENIA.AuthGateway.BusinessLogic.Shared.Helpers;
 using JALTENIA.AuthGateway.Database.Extensions.Common;
 using JALTENIA.AuthGateway.Database.Shared.Entities.Logs;
 using JALTENIA.AuthGateway.Middleware;
@@ -35,7 +36,7 @@ namespace JALTENIA.AuthGateway.Controllers
         /// <param name="include">Aus- und einzublendende Navigationseigenschaften</param>
         [HttpGet("Logins")]
         [JalteniaAuthorize(new[] { "UAC.Logs.Read" })]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), 400)]
+        [ProducesResponseType(typeof(ErrorMessage), 400)]
         [ProducesResponseType(typeof(PagedList<LoginLog>), 200)]
         public async Task<IActionResult> Get([FromQuery] int page = 1, [FromQuery] int pageSize = 10, [FromQuery] string orderBy = "Timestamp", [FromQuery] bool descending = true, [FromQuery] string[] include = null)
         {
@@ -57,7 +58,7 @@ namespace JALTENIA.AuthGateway.Controllers
             }
             catch (Exception e)
             {
-                Utils.LogException(e, "E:\\JALTENIA\\Source\\Programs\\JALTENIA.UAC\\JALTENIA.AuthGateway\\Controllers\\LogsController.cs", "Get", 41);
+                Utils.LogException(e);
                 return ErrorResult(_apiErrorResources.GenericError());
             }
         }
@@ -83,7 +84,7 @@ namespace JALTENIA.AuthGateway.Controllers
             }
             catch (Exception e)
             {
-                Utils.LogException(e, "E:\\JALTENIA\\Source\\Programs\\JALTENIA.UAC\\JALTENIA.AuthGateway\\Controllers\\LogsController.cs", "DeleteAnonymous", 59);
+                Utils.LogException(e);
                 return ErrorResult(_apiErrorResources.GenericError());
             }
         }
@@ -109,7 +110,7 @@ namespace JALTENIA.AuthGateway.Controllers
             }
             catch (Exception e)
             {
-                Utils.LogException(e, "E:\\JALTENIA\\Source\\Programs\\JALTENIA.UAC\\JALTENIA.AuthGateway\\Controllers\\LogsController.cs", "DeleteNormal", 77);
+                Utils.LogException(e);
                 return ErrorResult(_apiErrorResources.GenericError());
             }
         }

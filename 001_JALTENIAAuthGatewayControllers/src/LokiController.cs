@@ -40,7 +40,7 @@ namespace JALTENIA.AuthGateway.Controllers
             }
             catch (Exception e)
             {
-                Utils.LogException(e, "E:\\JALTENIA\\Source\\Programs\\JALTENIA.UAC\\JALTENIA.AuthGateway\\Controllers\\LokiController.cs", "GetHistoryAsync", 35);
+                Utils.LogException(e);
                 return ErrorResult(_apiErrorResources.GenericError());
             }
         }
@@ -70,7 +70,7 @@ namespace JALTENIA.AuthGateway.Controllers
             }
             catch (Exception e)
             {
-                Utils.LogException(e, "E:\\JALTENIA\\Source\\Programs\\JALTENIA.UAC\\JALTENIA.AuthGateway\\Controllers\\LokiController.cs", "PostHistoryAsync", 57);
+                Utils.LogException(e);
                 return ErrorResult(_apiErrorResources.GenericError());
             }
         }

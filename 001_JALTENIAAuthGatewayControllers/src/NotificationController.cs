@@ -43,7 +43,7 @@ public class NotificationController : BaseController
         }
         catch (Exception e)
         {
-            Utils.LogException(e, "E:\\JALTENIA\\Source\\Programs\\JALTENIA.UAC\\JALTENIA.AuthGateway\\Controllers\\NotificationController.cs", "GetNotificationRecipients", 29);
+            Utils.LogException(e);
             return ErrorResult(_apiErrorResources.GenericError());
         }
     }
@@ -68,7 +68,7 @@ public class NotificationController : BaseController
         }
         catch (Exception e)
         {
-            Utils.LogException(e, "E:\\JALTENIA\\Source\\Programs\\JALTENIA.UAC\\JALTENIA.AuthGateway\\Controllers\\NotificationController.cs", "GetNotificationRecipientsAuthorized", 45);
+            Utils.LogException(e);
             return ErrorResult(_apiErrorResources.GenericError());
         }
     }

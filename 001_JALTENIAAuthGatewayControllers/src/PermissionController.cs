@@ -1,6 +1,7 @@
 using JALTENIA.AuthGateway.BusinessLogic.Resources.Interfaces;
 using JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces;
 using JALTENIA.AuthGateway.BusinessLogic.Shared.Helpers;
+using JALTENIA.AuthGateway.Database.Extensions.Common;
 using JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 using JALTENIA.AuthGateway.Middleware;
 using Microsoft.AspNetCore.Mvc;
@@ -23,7 +24,7 @@ public class PermissionController : BaseController
     }
 
     [HttpGet]
-    [ProducesResponseType(typeof(Database.Extensions.Common.PagedList<UacPermission>), 200)]
+    [ProducesResponseType(typeof(PagedList<UacPermission>), 200)]
     [ProducesResponseType(typeof(ErrorMessage), 400)]
     [JalteniaAuthorize(new[] { "UAC.Permission.Read" })]
     public async Task<IActionResult> Get(string? search, int page = 1, int pageSize = 10, [FromQuery] string?[]? include = null)

@@ -2,6 +2,7 @@ using JALTENIA.AuthGateway.BusinessLogic.Dtos.Authentication;
 using JALTENIA.AuthGateway.BusinessLogic.Resources.Interfaces;
 using JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces;
 using JALTENIA.AuthGateway.BusinessLogic.Shared.Helpers;
+using JALTENIA.AuthGateway.Database.Extensions.Common;
 using JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 using JALTENIA.AuthGateway.Middleware;
 using Microsoft.AspNetCore.Mvc;
@@ -38,7 +39,7 @@ namespace JALTENIA.AuthGateway.Controllers
         /// <param name="include"></param>
         /// <returns></returns>
         [HttpGet]
-        [ProducesResponseType(typeof(Database.Extensions.Common.PagedList<UacPermissionGroup>), 200)]
+        [ProducesResponseType(typeof(PagedList<UacPermissionGroup>), 200)]
         [ProducesResponseType(typeof(ErrorMessage), 400)]
         [JalteniaAuthorize("UAC.PermissionGroup.Read")]
         public async Task<IActionResult> Get(string? search, int page = 1, int pageSize = 10, [FromQuery] string[]? include = null)

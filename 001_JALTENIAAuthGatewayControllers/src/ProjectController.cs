@@ -1,5 +1,8 @@
+using JALTENIA.AuthGateway.BusinessLogic.Dtos.Authentication;
 using JALTENIA.AuthGateway.BusinessLogic.Resources.Interfaces;
 using JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces;
+using JALTENIA.AuthGateway.BusinessLogic.Shared.Helpers;
+using JALTENIA.AuthGateway.Database.Extensions.Common;
 using JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
 using JALTENIA.AuthGateway.Middleware;
 using Microsoft.AspNetCore.Http;
@@ -29,15 +32,15 @@ namespace JALTENIA.AuthGateway.Controllers
 
 
         [HttpGet]
-        [ProducesResponseType(typeof(Database.Extensions.Common.PagedList<UacTempProject>), 200)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), 400)]
+        [ProducesResponseType(typeof(PagedList<UacTempProject>), 200)]
+        [ProducesResponseType(typeof(ErrorMessage), 400)]
         [JalteniaAuthorize("UAC.Project.Read")]
         public async Task<IActionResult> Get(string name, string domain, int page = 1, int pageSize = 10, [FromQuery] string[] include = null)
         {
             try
             {
                 //Verify auth token session
-                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                Result<VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess)
                 {
                     return ErrorResult(valid.ErrorMessage);
@@ -45,7 +48,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
                 // The service's Result carries either the paged list or an error, and Result()
                 // turns that into the HTTP response.
-                BusinessLogic.Shared.Helpers.Result<Database.Extensions.Common.PagedList<UacTempProject>> projects = await _projectService.GetProjectsPagedAsync(name, domain, page, pageSize, include);
+                Result<PagedList<UacTempProject>> projects = await _projectService.GetProjectsPagedAsync(name, domain, page, pageSize, include);
                 return Result(projects);
             }
             catch (Exception ex)
@@ -63,21 +66,21 @@ namespace JALTENIA.AuthGateway.Controllers
         /// </summary>
         [HttpGet("All")]
         [ProducesResponseType(typeof(List<UacTempProject>), 200)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), 400)]
+        [ProducesResponseType(typeof(ErrorMessage), 400)]
         [JalteniaAuthorize("UAC.Project.Read")]
         public async Task<IActionResult> GetAll(string name, string domain, [FromQuery] string[] include = null)
         {
             try
             {
                 //Verify auth token session
-                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                Result<VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess)
                 {
                     return ErrorResult(valid.ErrorMessage);
                 }
 
 
-                BusinessLogic.Shared.Helpers.Result<List<UacTempProject>> projects = await _projectService.GetProjectsAsync(name, domain, include);
+                Result<List<UacTempProject>> projects = await _projectService.GetProjectsAsync(name, domain, include);
                 return Result(projects);
             }
             catch (Exception ex)
@@ -91,8 +94,8 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpGet("{id}")]
         [ProducesResponseType(typeof(UacTempProject), 200)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), 400)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), 404)]
+        [ProducesResponseType(typeof(ErrorMessage), 400)]
+        [ProducesResponseType(typeof(ErrorMessage), 404)]
         [JalteniaAuthorize("UAC.Project.Read")]
         public async Task<IActionResult> Get(Guid id)
         {
@@ -106,14 +109,14 @@ namespace JALTENIA.AuthGateway.Controllers
 
 
                 //Verify auth token session
-                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                Result<VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess)
                 {
                     return ErrorResult(valid.ErrorMessage);
                 }
 
 
-                BusinessLogic.Shared.Helpers.Result<UacTempProject> project = await _projectService.GetProjectAsync(id);
+                Result<UacTempProject> project = await _projectService.GetProjectAsync(id);
                 return Result(project);
             }
             catch (Exception ex)
@@ -130,8 +133,8 @@ namespace JALTENIA.AuthGateway.Controllers
         /// </summary>
         [HttpGet("{id}/Config")]
         [ProducesResponseType(typeof(string), 200)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), 400)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), 404)]
+        [ProducesResponseType(typeof(ErrorMessage), 400)]
+        [ProducesResponseType(typeof(ErrorMessage), 404)]
         [JalteniaAuthorize("UAC.Project.DownloadConfig")]
         public async Task<IActionResult> GetConfig(Guid id)
         {
@@ -145,14 +148,14 @@ namespace JALTENIA.AuthGateway.Controllers
 
 
                 //Verify auth token session
-                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                Result<VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess)
                 {
                     return ErrorResult(valid.ErrorMessage);
                 }
 
 
-                BusinessLogic.Shared.Helpers.Result<string> config = await _projectService.GetConfigAsync(id);
+                Result<string> config = await _projectService.GetConfigAsync(id);
                 return Result(config);
             }
             catch (Exception ex)
@@ -166,7 +169,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpPost]
         [ProducesResponseType(typeof(UacTempProject), 201)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), 400)]
+        [ProducesResponseType(typeof(ErrorMessage), 400)]
         [JalteniaAuthorize("UAC.Project.Create")]
         public async Task<IActionResult> Post([FromBody] UacTempProject body)
         {
@@ -205,14 +208,14 @@ namespace JALTENIA.AuthGateway.Controllers
 
 
                 //Verify auth token session
-                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                Result<VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess)
                 {
                     return ErrorResult(valid.ErrorMessage);
                 }
 
 
-                BusinessLogic.Shared.Helpers.Result<UacTempProject> project = await _projectService.CreateProjectAsync(body);
+                Result<UacTempProject> project = await _projectService.CreateProjectAsync(body);
                 // This answers 201 with a Location header that points at Get(Guid id), using the
                 // Id of the created project.
                 return ResultCreated(project, nameOfActionForHeaderLocation: nameof(Get), r => new { id = r.Id });
@@ -231,7 +234,7 @@ namespace JALTENIA.AuthGateway.Controllers
         /// </summary>
         [HttpPut]
         [ProducesResponseType(typeof(void), 200)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), 400)]
+        [ProducesResponseType(typeof(ErrorMessage), 400)]
         [JalteniaAuthorize("UAC.Project.Update")]
         public async Task<IActionResult> Put([FromBody] UacTempProject body)
         {
@@ -265,20 +268,20 @@ namespace JALTENIA.AuthGateway.Controllers
 
 
                 //Verify auth token session
-                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                Result<VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess)
                 {
                     return ErrorResult(valid.ErrorMessage);
                 }
 
                 // Valdiate if exists the project
-                BusinessLogic.Shared.Helpers.Result<UacTempProject> projectToUpd = await _projectService.GetProjectAsync(body.Id);
+                Result<UacTempProject> projectToUpd = await _projectService.GetProjectAsync(body.Id);
                 if (!projectToUpd.IsSuccess)
                 {
                     return ErrorResult(projectToUpd.ErrorMessage);
                 }
 
-                BusinessLogic.Shared.Helpers.Result result = await _projectService.UpdateProjectAsync(body);
+                Result result = await _projectService.UpdateProjectAsync(body);
                 return Result(result, success200: true);
             }
             catch (Exception ex)
@@ -292,7 +295,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
         [HttpDelete("{id}")]
         [ProducesResponseType(typeof(void), 200)]
-        [ProducesResponseType(typeof(BusinessLogic.Shared.Helpers.ErrorMessage), 400)]
+        [ProducesResponseType(typeof(ErrorMessage), 400)]
         [JalteniaAuthorize("UAC.Project.Delete")]
         public async Task<IActionResult> Delete(Guid id)
         {
@@ -306,20 +309,20 @@ namespace JALTENIA.AuthGateway.Controllers
 
 
                 //Verify auth token session
-                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                Result<VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess)
                 {
                     return ErrorResult(valid.ErrorMessage);
                 }
 
                 // Valdiate if exists the project
-                BusinessLogic.Shared.Helpers.Result<UacTempProject> projectToDel = await _projectService.GetProjectAsync(id);
+                Result<UacTempProject> projectToDel = await _projectService.GetProjectAsync(id);
                 if (!projectToDel.IsSuccess)
                 {
                     return ErrorResult(projectToDel.ErrorMessage);
                 }
 
-                BusinessLogic.Shared.Helpers.Result result = await _projectService.DeleteProjectAsync(id);
+                Result result = await _projectService.DeleteProjectAsync(id);
                 return Result(result, success200: true);
             }
             catch (Exception ex)
@@ -347,7 +350,7 @@ namespace JALTENIA.AuthGateway.Controllers
                 }
 
                 //Verify auth token session
-                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                Result<VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess)
                 {
                     return ErrorResult(valid.ErrorMessage);
@@ -371,7 +374,7 @@ namespace JALTENIA.AuthGateway.Controllers
 
                         // The file's text is passed as is, with no JSON or size validation at this
                         // layer.
-                        BusinessLogic.Shared.Helpers.Result result = await _projectService.CreateOrUpdateProjectConfigAsync(id, body);
+                        Result result = await _projectService.CreateOrUpdateProjectConfigAsync(id, body);
                         return Result(result, success200: true);
                     }
                 }
@@ -398,13 +401,13 @@ namespace JALTENIA.AuthGateway.Controllers
                 }
 
                 //Verify auth token session
-                BusinessLogic.Shared.Helpers.Result<BusinessLogic.Dtos.Authentication.VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
+                Result<VerifyTokenResponseDto> valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess)
                 {
                     return ErrorResult(valid.ErrorMessage);
                 }                              
 
-                BusinessLogic.Shared.Helpers.Result result = await _projectService.ClearProjectConfigAsync(id);
+                Result result = await _projectService.ClearProjectConfigAsync(id);
                 return Result(result, success200: true);
             }
             catch (Exception ex)

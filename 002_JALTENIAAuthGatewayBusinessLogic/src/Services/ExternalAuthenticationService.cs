@@ -29,8 +29,8 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
         private readonly IPermissionRepository _permissionRepository;
         private readonly ISessionRepository _sessionRepository;
         private readonly ITokenBuilder _tokenBuilder;
-        private readonly Shared.Helpers.ISettingsHelper _settings;
-        private readonly Database.Repositories.Interfaces.ILogRepository _logRepository;
+        private readonly ISettingsHelper _settings;
+        private readonly ILogRepository _logRepository;
 
         public ExternalAuthenticationService(
             IExternalProviderRepository externalProviderRepository,
@@ -40,8 +40,8 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             IPermissionRepository permissionRepository,
             ISessionRepository sessionRepository,
             ITokenBuilder tokenBuilder,
-            Shared.Helpers.ISettingsHelper settings,
-            Database.Repositories.Interfaces.ILogRepository logRepository)
+            ISettingsHelper settings,
+            ILogRepository logRepository)
         {
             _externalProviderRepository = externalProviderRepository;
             _resources = resources;
@@ -354,7 +354,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
                 ["sessionValidTo"] = session.ValidTo.ToString("O")
             };
 
-            return await Task.FromResult(Result.Success(CreateQueryUrl(loginRequest.RedirectUrl, redirectArgs)));
+            return Result.Success(CreateQueryUrl(loginRequest.RedirectUrl, redirectArgs));
         }
 
         private Task<DiscoveryDocumentResponse> GetDiscoveryDocument(string url)

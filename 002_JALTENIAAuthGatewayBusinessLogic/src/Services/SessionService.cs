@@ -8,6 +8,7 @@ using JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces;
 using JALTENIA.AuthGateway.BusinessLogic.Shared.Helpers;
 using JALTENIA.AuthGateway.Database.Extensions.Common;
 using JALTENIA.AuthGateway.BusinessLogic.Dtos;
+using JALTENIA.AuthGateway.PasswordHashing.Enumerations;
 using JALTENIA.AuthGateway.PasswordHashing.Services.Interfaces;
 using JALTENIA.AuthGateway.BusinessLogic.Dtos.Public;
 using JALTENIA.AuthGateway.BusinessLogic.Dtos.Authentication;
@@ -239,7 +240,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             {
                 var login = identityLogins.Data[0].Login;
                 if (_passwordHasher.VerifyHashedPassword(login.PasswordHash, request.OldPassword) ==
-                    PasswordHashing.Enumerations.PasswordVerificationResult.Failed)
+                    PasswordVerificationResult.Failed)
                 {
                     return Result.Error(_apiErrorResources.InvalidPassword());
                 }

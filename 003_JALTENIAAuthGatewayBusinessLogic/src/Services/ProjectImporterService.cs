@@ -4,6 +4,7 @@ using JALTENIA.AuthGateway.BusinessLogic.ProjectImporter.Services.Interface;
 using JALTENIA.AuthGateway.BusinessLogic.Shared.Helpers;
 using JALTENIA.AuthGateway.Database.Repositories.Interfaces;
 using JALTENIA.AuthGateway.Database.Shared.Entities.UAC;
+using JALTENIA.AuthGateway.Database.Shared.Enumerations;
 using JALTENIA.AuthGateway.PasswordHashing.Services.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -182,9 +183,9 @@ namespace JALTENIA.AuthGateway.BusinessLogic.ProjectImporter.Services
               await this._permissionRepository.AddPermissionSetAsync(new UacPermissionSet() 
               {
                 AcceptorId = identity.Id,
-                AcceptorType = Database.Shared.Enumerations.UacAcceptorType.Identity,
+                AcceptorType = UacAcceptorType.Identity,
                 DonorId = permission.Id,
-                DonorType = Database.Shared.Enumerations.UacDonorType.Permission,
+                DonorType = UacDonorType.Permission,
                 ProjectId = project.Id
               });
             }
