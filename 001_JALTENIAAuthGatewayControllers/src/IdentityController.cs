@@ -406,13 +406,13 @@ namespace JALTENIA.AuthGateway.Controllers
                 var valid = await _authenticationService.VerifyTokenSessionAsync(User);
                 if (!valid.IsSuccess) return ErrorResult(valid.ErrorMessage);
 
-                // fl records whether the caller supplied a project at all, before Guid.Empty is
-                // folded into null. For example, project=Guid.Empty gives fl true and project
-                // null, while no project gives fl false and project null. The service receives
-                // both, so these two cases stay distinguishable.
-                var fl = project != null;
+                // applyProjectFilter records whether the caller supplied a project at all, before
+                // Guid.Empty is folded into null. For example, project=Guid.Empty gives
+                // applyProjectFilter true and project null, while no project gives it false and
+                // project null. The service receives both, so these two cases stay distinguishable.
+                var applyProjectFilter = project != null;
                 project = project == Guid.Empty ? null : project;
-                var result = await _identityService.GetPermissionSetsAsync(id, fl, project, include);
+                var result = await _identityService.GetPermissionSetsAsync(id, applyProjectFilter, project, include);
                 return Result(result);
             }
             catch

@@ -239,9 +239,9 @@ namespace JALTENIA.AuthGateway.Controllers
                 if (!validationResult.IsSuccess)
                     return ErrorResult(validationResult.ErrorMessage);
 
-                var photoResult = await _sessionService.UpdatePublicDataforEditAsync(validationResult.ResultObject.SessionInternal.Id, body);
+                var result = await _sessionService.UpdatePublicDataforEditAsync(validationResult.ResultObject.SessionInternal.Id, body);
 
-                return Result(photoResult);
+                return Result(result);
 
             }
             catch (Exception ex)
@@ -294,9 +294,9 @@ namespace JALTENIA.AuthGateway.Controllers
                 if (!validationResult.IsSuccess)
                     return ErrorResult(validationResult.ErrorMessage);
 
-                var photoResult = await _sessionService.ChangePassword(validationResult.ResultObject.SessionInternal.Id, body);
+                var result = await _sessionService.ChangePassword(validationResult.ResultObject.SessionInternal.Id, body);
 
-                return Result(photoResult, true);
+                return Result(result, true);
 
             }
             catch (Exception ex)

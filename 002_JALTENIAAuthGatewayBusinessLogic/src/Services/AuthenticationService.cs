@@ -156,10 +156,10 @@ internal class AuthenticationService : IAuthenticationService
         }
 
         // get identity
-        var logins2 = unlockedLogins.ToList();
+        var matchingLogins = unlockedLogins.ToList();
         // The login list is materialised here and must hold exactly one entry. A user name that
         // matches several usable logins in the same project is rejected and not guessed at.
-        if (logins2.Count != 1)
+        if (matchingLogins.Count != 1)
         {
             // multiple logins
             if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_Login_Enabled))
@@ -169,7 +169,7 @@ internal class AuthenticationService : IAuthenticationService
             return Result.Error<AuthenticateResponseDto>(_resources.CannotDeremineIdentity());
         }
 
-        var login = logins2[0];
+        var login = matchingLogins[0];
 
         // now every identity mapping but not deleted nor anonymous
         var identityMappings = login.IdentityMappings.Where(x =>
@@ -273,9 +273,7 @@ internal class AuthenticationService : IAuthenticationService
             }).ToList(), projectId, false);
 
         // create session
-        UacSession session;
-
-        session = new UacSession
+        var session = new UacSession
         {
             CreatedAt = DateTimeOffset.Now,
             ValidTo = sessionLifetime == 0 ? DateTimeOffset.MaxValue : DateTimeOffset.Now.AddHours(sessionLifetime),
@@ -503,8 +501,8 @@ internal class AuthenticationService : IAuthenticationService
         }
 
         // get identity
-        var logins2 = unlockedLogins.ToList();
-        if (logins2.Count != 1)
+        var matchingLogins = unlockedLogins.ToList();
+        if (matchingLogins.Count != 1)
         {
             // multiple logins
             if (await _settings.GetAs<bool>(SettingsRegistry.UAC_AuditLogging_AnonymousLogin_Enabled))
@@ -514,7 +512,7 @@ internal class AuthenticationService : IAuthenticationService
             return Result.Error<AuthenticateResponseDto>(_resources.CannotDeremineIdentity());
         }
 
-        var login = logins2[0];
+        var login = matchingLogins[0];
 
         // now every identity mapping that's valid and not deleted
         var identityMappings = login.IdentityMappings.Where(x =>
@@ -570,9 +568,7 @@ internal class AuthenticationService : IAuthenticationService
             }).ToList(), projectId, false);
 
         // create session
-        UacSession session;
-
-        session = new UacSession
+        var session = new UacSession
         {
             CreatedAt = DateTimeOffset.Now,
             ValidTo = sessionLifetime == 0 ? DateTimeOffset.MaxValue : DateTimeOffset.Now.AddHours(sessionLifetime),

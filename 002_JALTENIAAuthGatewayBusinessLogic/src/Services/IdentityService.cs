@@ -170,12 +170,12 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             return Result.Success();
         }
 
-        public async Task<Result<UacLogin>> GetLoginAsync(Guid userId)
+        public async Task<Result<UacLogin>> GetLoginAsync(Guid loginId)
         {
-            if (userId == default(Guid))
+            if (loginId == default(Guid))
                 return Result.Error<UacLogin>(_apiErrorResources.NotFound());
 
-            var login = await _identityRepository.GetLoginAsync(userId);
+            var login = await _identityRepository.GetLoginAsync(loginId);
             if (login == null)
                 return Result.Error<UacLogin>(_apiErrorResources.NotFound());
 

@@ -25,14 +25,14 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             _apiErrorResources = apiErrorResources;
         }
 
-        public async Task<Result<UacPermissionGroup>> CreatePermissionGroupAsync(UacPermissionGroup permission)
+        public async Task<Result<UacPermissionGroup>> CreatePermissionGroupAsync(UacPermissionGroup group)
         {
             // New groups must arrive with an empty ID, because the repository assigns it; any
             // preset ID is refused with CannotSetId.
-            if (permission.Id != default(Guid))
+            if (group.Id != default(Guid))
                 return Result.Error<UacPermissionGroup>(_apiErrorResources.CannotSetId());
-            permission.Id = await _permissionRepository.AddPermissionGroupAsync(permission);
-            return Result.Success(permission);
+            group.Id = await _permissionRepository.AddPermissionGroupAsync(group);
+            return Result.Success(group);
         }
 
         public async Task<Result> DeletePermissionGroupAsync(Guid id)
@@ -50,11 +50,11 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             if (id == default(Guid))
                 return Result.Error<UacPermissionGroup>(_apiErrorResources.NotFound());
 
-            var permission = await _permissionRepository.GetPermissionGroupAsync(id);
-            if (permission == null)
+            var group = await _permissionRepository.GetPermissionGroupAsync(id);
+            if (group == null)
                 return Result.Error<UacPermissionGroup>(_apiErrorResources.NotFound());
 
-            return Result.Success(permission);
+            return Result.Success(group);
         }
 
         public async Task<Result<List<UacPermissionGroup>>> GetPermissionGroupsAsync(string? search, string[]? include = null)
@@ -91,9 +91,9 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
             return Result.Success();
         }
 
-        public async Task<Result> UpdatePermissionGroupAsync(UacPermissionGroup permission)
+        public async Task<Result> UpdatePermissionGroupAsync(UacPermissionGroup group)
         {
-            await _permissionRepository.UpdatePermissionGroupAsync(permission);
+            await _permissionRepository.UpdatePermissionGroupAsync(group);
             return Result.Success();
         }
 

@@ -54,14 +54,14 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
                 return Result.Error<UacSession>(_apiErrorResources.NotFound());
             }
 
-            var setting = await _sessionRepository.GetSessionAsync(id);
+            var session = await _sessionRepository.GetSessionAsync(id);
 
-            if (setting == null)
+            if (session == null)
             {
                 return Result.Error<UacSession>(_apiErrorResources.NotFound());
             }
 
-            return Result<UacSession>.Success(setting);
+            return Result<UacSession>.Success(session);
         }
 
         public async Task<Result<PagedList<UacSession>>> GetSessionsAsync(bool activeOnly = true, int page = 1, int pageSize = 10, string[]? includes = null)

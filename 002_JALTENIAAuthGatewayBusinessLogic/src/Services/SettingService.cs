@@ -29,9 +29,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services
                 return Result.Error<UacSetting>(_apiErrorResources.CannotSetId());
             }
 
-            var s = setting;
-            int id = await _settingRepository.AddSettingAsync(setting);
-            s.Id = id;
+            setting.Id = await _settingRepository.AddSettingAsync(setting);
 
 
             return Result<UacSetting>.Success(setting);

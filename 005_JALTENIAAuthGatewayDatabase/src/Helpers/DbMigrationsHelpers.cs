@@ -219,13 +219,13 @@ namespace JALTENIA.AuthGateway.Database.Helpers
 					// Projects are matched by name and are inserted only, never updated.
 					if (!await context.Projects.AnyAsync(x => x.Name == project.Name))
 					{
-						var ot = new UacTempProject
+						var newProject = new UacTempProject
 						{
 							Domain = project.Domain,
 							Name = project.Name,
 							Description = project.Description
 						};
-						context.Projects.Add(ot);
+						context.Projects.Add(newProject);
 					}
 				}
 				catch
@@ -244,25 +244,24 @@ namespace JALTENIA.AuthGateway.Database.Helpers
 				{
 					if (!await context.ServiceKeys.AnyAsync(x => x.Key == key.Value))
 					{
-						var ok = new UacServiceKey
+						var serviceKey = new UacServiceKey
 						{
 							Key = key.Value,
 							Enabled = key.Enabled
 						};
-						var osk = ok;
 
 						if (!string.IsNullOrEmpty(key.ProjectName))
 						{
 							// SingleAsync throws if the project is missing or its name is
 							// duplicated, and the catch then skips this key.
-							osk.ProjectId = (await context.Projects.SingleAsync(x => x.Name == key.ProjectName)).Id;
+							serviceKey.ProjectId = (await context.Projects.SingleAsync(x => x.Name == key.ProjectName)).Id;
 						}
-						osk.Note = key.Alias;
+						serviceKey.Note = key.Alias;
 
 						// Only keys inserted in this run are collected, so the permission sets
 						// below are created only for new keys.
-						globalKeys.Add(osk);
-						context.ServiceKeys.Add(osk);
+						globalKeys.Add(serviceKey);
+						context.ServiceKeys.Add(serviceKey);
 					}
 				}
 				catch

@@ -309,13 +309,13 @@ public class PermissionRepository<TDbContext>(TDbContext dbContext)
             var serviceKeyPermissions = serviceKeyIdentityPermissions
                 .Concat(serviceKeyGroupPermissions)
                 .Distinct();
-            var serviceKeySets2 = identitySets
+            var identityOwnPermissions = identitySets
                 .Where(x => x.DonorType == UacDonorType.Permission)
                 .Join(DbContext.Permissions,
                     s => s.DonorId,
                     p => p.Id,
                     (s, p) => p);
-            var serviceKeyGroupPermissions2 = identitySets
+            var identityGroupPermissions = identitySets
                 .Where(x => x.DonorType == UacDonorType.PermissionGroup)
                 .Join(DbContext.GroupPermissions,
                     s => s.DonorId,
@@ -325,8 +325,8 @@ public class PermissionRepository<TDbContext>(TDbContext dbContext)
                     gp => gp.PermissionId,
                     p => p.Id,
                     (gp, p) => p);
-            var identityPermissions = serviceKeySets2
-                .Concat(serviceKeyGroupPermissions2)
+            var identityPermissions = identityOwnPermissions
+                .Concat(identityGroupPermissions)
                 .Distinct();
             // Intersect keeps a permission only when it comes out of both queries. Example: key
             // grants A and B, identity grants B and C, so the session gets B alone. If either side

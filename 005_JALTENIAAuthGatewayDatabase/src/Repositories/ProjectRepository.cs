@@ -75,14 +75,14 @@ public class ProjectRepository<TDbContext>(TDbContext dbContext) : BaseRepositor
     /// <summary>
     /// Gets the project asynchronous.
     /// </summary>
-    /// <param name="keyId">The key identifier.</param>
+    /// <param name="projectId">The project identifier.</param>
     /// <returns></returns>
-    public virtual async Task<UacTempProject?> GetProjectAsync(Guid keyId)
+    public virtual async Task<UacTempProject?> GetProjectAsync(Guid projectId)
     {
         // SingleOrDefaultAsync returns null when no row has this id and throws if more than one
         // does.
         return await DbContext.Projects
-            .Where(x => x.Id == keyId)
+            .Where(x => x.Id == projectId)
             .AsNoTracking()
             .SingleOrDefaultAsync();
     }

@@ -33,7 +33,7 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces
         Task<Result<PagedList<UacIdentityLogin>>> GetIdentityLoginsAsync(Guid identityId, DateTimeOffset? validAt = null, int page = 1, int pageSize = 10, string[] includes = null);
         Task<Result> CreateIdentityLoginAsync(Guid identityId, UacIdentityLogin identityLogin);
         Task<Result> UpdateIdentityLoginAsync(Guid identityId, UacIdentityLogin identityLogin);
-        Task<Result<UacLogin>> GetLoginAsync(Guid userId);
+        Task<Result<UacLogin>> GetLoginAsync(Guid loginId);
         /// <summary>
         /// Takes the identity id and the id of the login whose links to it are removed.
         /// </summary>

@@ -16,8 +16,8 @@ namespace JALTENIA.AuthGateway.BusinessLogic.Services.Interfaces
         Task<Result<List<UacPermissionGroup>>> GetPermissionGroupsAsync(string search, string[] include = null);
         Task<Result<UacPermissionGroup>> GetPermissionGroupAsync(Guid permissionId);
         Task<Result<List<UacPermission>>> GetPermissionGroupPermissionsAsync(Guid permissionId);
-        Task<Result<UacPermissionGroup>> CreatePermissionGroupAsync(UacPermissionGroup permission);
-        Task<Result> UpdatePermissionGroupAsync(UacPermissionGroup permission);
+        Task<Result<UacPermissionGroup>> CreatePermissionGroupAsync(UacPermissionGroup group);
+        Task<Result> UpdatePermissionGroupAsync(UacPermissionGroup group);
         Task<Result> DeletePermissionGroupAsync(Guid id);
         /// <summary>
         /// Replaces the group's whole permission list with the one given.
