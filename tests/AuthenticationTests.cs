@@ -151,7 +151,7 @@ public class SignInStateTests : IClassFixture<GatewayFactory>
             ["ConnectionStrings__UacDbConnection"] = _factory.ConnectionString,
             ["ConnectionStrings__LogDbConnection"] = _factory.ConnectionString
         };
-        using (await ProgramProcess.StartAsync("001_JALTENIAAuthGatewayControllers", typeof(Program).Assembly.Location, environment,
+        using (await ProgramProcess.StartAsync("src/JALTENIA.AuthGateway", typeof(Program).Assembly.Location, environment,
                    "--urls", "http://127.0.0.1:0", "/recover", "admin", "Recovered1!"))
         {
         }

@@ -23,7 +23,7 @@ public sealed class ProgramProcess : IDisposable
         get
         {
             var folder = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(folder.FullName, "001_JALTENIAAuthGatewayControllers")))
+            while (!Directory.Exists(Path.Combine(folder.FullName, "src", "JALTENIA.AuthGateway")))
                 folder = folder.Parent;
             return folder.FullName;
         }

@@ -53,7 +53,7 @@ public class StartTests : IClassFixture<GatewayFactory>
             ["SeedData__Users__5__Username"] = "admin", ["SeedData__Users__5__Password"] = "AdminGw1!", ["SeedData__Users__5__ProjectName"] = "Gateway",
             ["SeedData__Users__5__GiveAllPermissions"] = "true"
         };
-        using (await ProgramProcess.StartAsync("001_JALTENIAAuthGatewayControllers", typeof(Program).Assembly.Location, environment,
+        using (await ProgramProcess.StartAsync("src/JALTENIA.AuthGateway", typeof(Program).Assembly.Location, environment,
                    "--urls", "http://127.0.0.1:0", "/seed"))
         {
         }
