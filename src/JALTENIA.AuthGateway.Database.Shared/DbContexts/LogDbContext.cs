@@ -38,7 +38,7 @@ public class LogDbContext : DbContext, ILogDbContext
 
         builder.Entity<LoginLog>(entity =>
         {
-            // Repeats the table name from the attribute; both must stay equal.
+            // Repeats the table name from the attribute, through the same constant.
             entity.ToTable(TableConsts.UacLogLogins);
 
             entity.HasKey(x => x.Id);
